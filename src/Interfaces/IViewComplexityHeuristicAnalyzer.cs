@@ -1,0 +1,10 @@
+using System.Reflection;
+
+namespace Daldarix.Raytrace.Drawing.Viewer.Interfaces
+{
+    [Obfuscation(Exclude = true)]
+    public interface IViewComplexityHeuristicAnalyzer
+    {
+        float EstimateCurrentViewComplexity();
+    }
+}
