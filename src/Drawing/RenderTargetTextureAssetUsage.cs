@@ -9,7 +9,6 @@ using Daldarix.Common.Interfaces.UDrive.Drawing;
 using Daldarix.Common.Interfaces.UDrive.Presentation.Rendering;
 using Daldarix.Exchange.Imaging.Types;
 using Daldarix.Raytrace.Drawing.Viewer.Contexts;
-using Daldarix.Raytrace.Drawing.Viewer.Events;
 using Daldarix.Raytrace.Drawing.Viewer.Interfaces;
 using Daldarix.Raytrace.Drawing.Viewer.View;
 using Daldarix.UDrive.Drawing.Interfaces;

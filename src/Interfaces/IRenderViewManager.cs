@@ -1,5 +1,4 @@
 using Daldarix.Common.DataModel.Currents;
-using Daldarix.Raytrace.Drawing.Viewer.Events;
 using System.Reflection;
 
 using Daldarix.Raytrace.Drawing.Viewer.Contexts;

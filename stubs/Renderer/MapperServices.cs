@@ -1,0 +1,199 @@
+// Stand-in for the host renderer mapper's services: API manager, statistics, delayed batch operator, scene contents, document manager.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Daldarix.Common.Base.Renderer;
+using Daldarix.Common.DataModel.Currents;
+using Daldarix.Common.DataModel.DataModels;
+using Daldarix.Common.Interfaces.Raytrace;
+using Daldarix.Raytrace.RendererApi.Mapper.Interfaces;
+using Daldarix.Raytrace.RendererApi.Mapper.Render;
+
+namespace Daldarix.Raytrace.RendererApi.Mapper
+{
+    public class RendererApiManager : IRendererApiManager
+    {
+        public IRendererApi RendererApi { get; private set; }
+
+        public bool IsInitialized { get; private set; }
+
+        public bool EnableProRender => false;
+
+        public void InitializeRenderer(bool enableAdminHttp)
+        {
+            RendererApi = new SoftwareRendererApi();
+            IsInitialized = true;
+        }
+    }
+
+    public class RenderStatistics : IStatistics
+    {
+        public string Status { get; set; }
+        public float Progress { get; set; }
+        public RendererException Exception { get; set; }
+        public ConnectionStatus ConnectionStatus { get; set; }
+        public RenderProgressEventArgs.BridgeUploadStateEnum BridgeUploadState { get; set; }
+        public int BridgeUploadTotalBytesToSend { get; set; }
+        public int BridgeUploadTotalBytesSent { get; set; }
+        public int FrameSinceLastRestart { get; private set; }
+        public DateTime TimeOfLastRestart { get; private set; } = DateTime.Now;
+        public int Iterations { get; private set; }
+        public bool ImageUnchanged { get; private set; }
+        public DateTime TimeOfLastFrameStart { get; private set; }
+        public int RasterFramesDrawn { get; private set; }
+        public List<LogEventArgs> Messages { get; } = new List<LogEventArgs>();
+
+        public void FrameStarted()
+        {
+            TimeOfLastFrameStart = DateTime.Now;
+        }
+
+        public void FrameUpdate(int iterations, bool imageUnchanged)
+        {
+            Iterations = iterations;
+            ImageUnchanged = imageUnchanged;
+            FrameSinceLastRestart++;
+        }
+
+        // A restart also clears the last error, so rendering can resume.
+        public void Restart()
+        {
+            FrameSinceLastRestart = 0;
+            TimeOfLastRestart = DateTime.Now;
+            Exception = null;
+        }
+
+        public void Message(LogEventArgs message)
+        {
+            Messages.Add(message);
+        }
+
+        public void RasterFrameDrawn()
+        {
+            RasterFramesDrawn++;
+        }
+    }
+
+    // Keeps one pending action per key, in the order the keys were first added.
+    public class DelayedBatchOperator : IDelayedBatchOperator
+    {
+        private readonly List<KeyValuePair<string, Action>> pending = new List<KeyValuePair<string, Action>>();
+
+        public event EventHandler InvocationAdded;
+
+        public void Invoke(string key, Action action)
+        {
+            lock (pending)
+            {
+                int index = pending.FindIndex(p => p.Key == key);
+                if (index >= 0)
+                {
+                    pending[index] = new KeyValuePair<string, Action>(key, action);
+                }
+                else
+                {
+                    pending.Add(new KeyValuePair<string, Action>(key, action));
+                }
+            }
+            InvocationAdded?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void ExecuteInvocations()
+        {
+            List<KeyValuePair<string, Action>> toRun;
+            lock (pending)
+            {
+                toRun = pending.ToList();
+                pending.Clear();
+            }
+            foreach (var invocation in toRun)
+            {
+                invocation.Value();
+            }
+        }
+    }
+
+    // Holds the instance and decal names the host has placed in each container.
+    public class SceneContents : ISceneContents
+    {
+        private readonly Dictionary<IBaseDataModel, List<string>> instances = new Dictionary<IBaseDataModel, List<string>>();
+        private readonly Dictionary<IBaseDataModel, List<string>> decals = new Dictionary<IBaseDataModel, List<string>>();
+
+        public event EventHandler<InstanceListChangedEventArgs> ObjectInserted;
+
+        public event EventHandler<InstanceListChangedEventArgs> ObjectDeleted;
+
+        public IEnumerable<string> GetInstancesOf(IBaseDataModel container)
+        {
+            return ListOf(instances, container).ToList();
+        }
+
+        public IEnumerable<string> GetDecalsOf(IBaseDataModel container)
+        {
+            return ListOf(decals, container).ToList();
+        }
+
+        public void Insert(IBaseDataModel container, string instance, string decal)
+        {
+            if (instance != null)
+            {
+                ListOf(instances, container).Add(instance);
+            }
+            if (decal != null)
+            {
+                ListOf(decals, container).Add(decal);
+            }
+            ObjectInserted?.Invoke(this, new InstanceListChangedEventArgs { Instance = instance, Decal = decal, Container = container });
+        }
+
+        public void Delete(IBaseDataModel container, string instance, string decal)
+        {
+            ListOf(instances, container).Remove(instance);
+            ListOf(decals, container).Remove(decal);
+            ObjectDeleted?.Invoke(this, new InstanceListChangedEventArgs { Instance = instance, Decal = decal, Container = container });
+        }
+
+        private static List<string> ListOf(Dictionary<IBaseDataModel, List<string>> lists, IBaseDataModel container)
+        {
+            List<string> list;
+            if (!lists.TryGetValue(container, out list))
+            {
+                list = new List<string>();
+                lists[container] = list;
+            }
+            return list;
+        }
+    }
+}
+
+namespace Daldarix.Raytrace.RendererInterface
+{
+    public interface IRendererDocumentManager
+    {
+        bool IsInitialized { get; }
+        void Initialize(IAnimationCurrents currents);
+        void Shutdown(bool releaseDocuments);
+    }
+
+    public class RendererDocumentManager : IRendererDocumentManager
+    {
+        public bool IsInitialized { get; private set; }
+
+        public IAnimationCurrents Currents { get; private set; }
+
+        public void Initialize(IAnimationCurrents currents)
+        {
+            Currents = currents;
+            IsInitialized = true;
+        }
+
+        public void Shutdown(bool releaseDocuments)
+        {
+            if (releaseDocuments)
+            {
+                Currents = null;
+            }
+            IsInitialized = false;
+        }
+    }
+}
