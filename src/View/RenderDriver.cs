@@ -501,7 +501,8 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
 
         public void Initialize(bool startPaused)
         {
-            VerifyAccess();
+            if (Dispatcher != null)
+                VerifyAccess();
             delayedBatchOperator.InvocationAdded += delayedBatchOperator_InvocationAdded;
             ((ITransactor)documentTransactor).TransactionComplete += documentTransactor_TransactionComplete;
             viewportTransactor.TransactionComplete += viewportTransactor_TransactionComplete;
@@ -517,7 +518,8 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
 
         public void Shutdown()
         {
-            VerifyAccess();
+            if (Dispatcher != null)
+                VerifyAccess();
             DestroyRenderer();
             if (_cluster != null)
             {

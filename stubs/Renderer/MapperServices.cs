@@ -175,8 +175,20 @@ namespace Daldarix.Raytrace.RendererInterface
         void Shutdown(bool releaseDocuments);
     }
 
+    // Maps the current model set's models and the current scene's props to renderer instances,
+    // listed in the scene contents under their container.
     public class RendererDocumentManager : IRendererDocumentManager
     {
+        private readonly ISceneContents sceneContents;
+        private readonly IRendererApiProvider rendererApiProvider;
+        private readonly List<Tuple<IBaseDataModel, string>> mapped = new List<Tuple<IBaseDataModel, string>>();
+
+        public RendererDocumentManager(ISceneContents sceneContents, IRendererApiProvider rendererApiProvider)
+        {
+            this.sceneContents = sceneContents;
+            this.rendererApiProvider = rendererApiProvider;
+        }
+
         public bool IsInitialized { get; private set; }
 
         public IAnimationCurrents Currents { get; private set; }
@@ -185,15 +197,44 @@ namespace Daldarix.Raytrace.RendererInterface
         {
             Currents = currents;
             IsInitialized = true;
+            using (var transaction = rendererApiProvider.RendererApi.CreateTransaction(null))
+            {
+                Map(transaction, currents.CurrentModelSet, currents.CurrentModelSet?.Models);
+                Map(transaction, currents.CurrentScene, currents.CurrentScene?.Props);
+            }
+            foreach (var entry in mapped)
+            {
+                ((Daldarix.Raytrace.RendererApi.Mapper.SceneContents)sceneContents).Insert(entry.Item1, entry.Item2, null);
+            }
         }
 
         public void Shutdown(bool releaseDocuments)
         {
+            using (var transaction = rendererApiProvider.RendererApi.CreateTransaction(null))
+            {
+                foreach (var entry in mapped)
+                {
+                    transaction.Delete(entry.Item2);
+                    ((Daldarix.Raytrace.RendererApi.Mapper.SceneContents)sceneContents).Delete(entry.Item1, entry.Item2, null);
+                }
+            }
+            mapped.Clear();
             if (releaseDocuments)
             {
                 Currents = null;
             }
             IsInitialized = false;
+        }
+
+        private void Map(ITransactionApi transaction, IBaseDataModel container, IEnumerable<IModelInstanceDataModel> models)
+        {
+            foreach (var model in models ?? Enumerable.Empty<IModelInstanceDataModel>())
+            {
+                var name = model.Name + "_" + model.Guid.ToString("N");
+                transaction.DeclareInstance(name, new Daldarix.Common.Interfaces.Raytrace.Data.Instance());
+                transaction.SetInstanceTransform(name, new Daldarix.Common.Interfaces.Raytrace.Data.InstanceTransform { Transform = model.Transform });
+                mapped.Add(Tuple.Create(container, name));
+            }
         }
     }
 }
