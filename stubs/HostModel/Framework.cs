@@ -16,6 +16,7 @@ namespace Daldarix.Common.Interfaces.Framework
         AmbientOcclusion,
         Irradiance,
         Shadow,
+        Depth,
         Hilt
     }
 

@@ -99,7 +99,7 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Render
         public SoftwareRenderTarget(bool isHdr)
         {
             IsHdr = isHdr;
-            foreach (var layer in new[] { RenderLayers.Beauty, RenderLayers.Irradiance, RenderLayers.AmbientOcclusion })
+            foreach (var layer in new[] { RenderLayers.Beauty, RenderLayers.Irradiance, RenderLayers.AmbientOcclusion, RenderLayers.Depth })
             {
                 canvases.Add(new RenderCanvas(layer, FormatOf(layer)));
             }
@@ -229,6 +229,8 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Render
             {
                 case RenderLayers.Irradiance:
                     return PixelFormats.Vector3_32;
+                case RenderLayers.Depth:
+                    return PixelFormats.Depth32;
                 case RenderLayers.AmbientOcclusion:
                 case RenderLayers.Shadow:
                     return PixelFormats.Scalar_32;
