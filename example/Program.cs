@@ -74,7 +74,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Example
                     outputTargets, context.Get<IRenderViewManager>());
                 var composer = new RenderOutputComposer(context.Get<IWatermarkImage>());
                 output.Initialize();
-                Console.WriteLine("Output render: {0} of {1} iterations, {2:0}% complete", output.GetRenderedFrameCount(),
+                Console.WriteLine("Output render: {0} of {1} iterations, {2:P0} complete", output.GetRenderedFrameCount(),
                     outputSettings.FrameCount, output.EstimateCompletionPercentage());
                 if (wpf)
                 {

@@ -100,7 +100,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 
         public bool IsInitialized()
         {
-            return targetProvider.FrameCount > 0;
+            return targetProvider.FrameCount >= 0;
         }
         public bool IsUsableTexture()
         {

@@ -54,7 +54,8 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Render
 
       TimeSpan alreadyConsumedRenderTime;
       DateTime startRenderTime;
-      bool timePaused;
+      // Starts paused like pauseCount, so no time counts before the first Unpause.
+      bool timePaused = true;
 
       public OutputRenderDriver(IOutputSettings outputSettings, IRendererApiProvider rendererApiProvider, OutputRenderTargets outputRenderTargets, IRenderViewManager renderViewManager)
       {
