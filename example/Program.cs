@@ -53,7 +53,8 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Example
                     string.Join(", ", Enumerable.Range(0, targets.CanvasCount).Select(i => target.Canvas(i))));
                 Console.WriteLine("View complexity: {0:0.###}", context.Get<IViewComplexityHeuristicAnalyzer>().EstimateCurrentViewComplexity());
 
-                var wpf = Type.GetType("System.Windows.Media.Imaging.BitmapSource, PresentationCore") != null;
+                // WPF comes with the .NET Framework; Mono has none.
+                var wpf = Type.GetType("Mono.Runtime") == null;
                 if (wpf)
                 {
                     var driver = (RenderDriver)context.Get<IRenderDriver>();

@@ -14,6 +14,7 @@ using Daldarix.Raytrace.Drawing.Viewer.Interfaces;
 using Daldarix.Raytrace.Drawing.Viewer.View;
 using Daldarix.Raytrace.RendererApi.Mapper;
 using Daldarix.Raytrace.RendererApi.Mapper.Interfaces;
+using Daldarix.Raytrace.RendererApi.Mapper.Mappers;
 using Daldarix.Raytrace.RendererInterface;
 using Xunit;
 
@@ -88,6 +89,25 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
                 Assert.NotNull(module.Store.Get<Function>(manager.EnvironmentName));
                 Assert.NotNull(OptionOf(module, manager, "cutting_planes"));
                 Assert.Equal(1.5f, OptionOf(module, manager, "radius"));
+                Assert.True(manager.GetSampleCount() > 0);
+            }
+        }
+
+        // Job 3's restart on edits: each move of the current camera writes the camera instance's transform through the document transactor.
+        [Fact]
+        public void CameraMovesAreWrittenThroughTheDocumentTransactor()
+        {
+            using (var module = new ModuleHost())
+            {
+                var manager = StartScene(module);
+                var transactions = 0;
+                module.Get<IDocumentTransactor>().TransactionComplete += (s, e) => transactions++;
+                for (var z = 1; z <= 2; z++)
+                {
+                    module.Camera.CameraMatrix = Matrix34.Compose(new Float3(0, 0, z), new Float3(1, 1, 1), Float3.Origin);
+                }
+                Assert.Equal(2, transactions);
+                Assert.Equal(module.Camera.CameraMatrix, module.Store.GetInstanceTransform(manager.ViewportCamera.CameraInstance).Transform);
             }
         }
 
@@ -169,15 +189,19 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
                 var contents = Contents(module);
                 var sceneAttached = GroupOf(module, manager.SceneGroupName).Attached.ToList();
                 var modelSet = new ModelSetDataModel();
-                contents.Insert(modelSet, "n1", null);
+                modelSet.Models.Add(module.NewModel("a"));
+                modelSet.Models.Add(module.NewModel("b"));
                 contents.Insert(modelSet, null, "nd");
                 contents.Insert(module.ModelSet, "late", null);
                 var version = module.Store.Version;
 
+                // The document manager maps the new set's models, then the view manager rebuilds the group from them.
                 module.Currents.CurrentModelSet = modelSet;
-                Assert.Equal(version + 1, module.Store.Version);
+                Assert.Equal(version + 2, module.Store.Version);
                 var modelSetGroup = GroupOf(module, manager.ModelSetGroupName);
-                Assert.Equal(new[] { "n1" }, modelSetGroup.Attached);
+                var mapped = contents.GetInstancesOf(modelSet).ToArray();
+                Assert.Equal(2, mapped.Length);
+                Assert.Equal(mapped, modelSetGroup.Attached);
                 Assert.Equal(new[] { "nd" }, (string[])modelSetGroup.Attributes["decals"]);
                 Assert.Equal(sceneAttached, GroupOf(module, manager.SceneGroupName).Attached);
 
@@ -187,20 +211,21 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
                 contents.Insert(module.ModelSet, "old", null);
                 Batches(module).ExecuteInvocations();
                 Assert.Equal(slow, SlowFrames(module));
-                Assert.Equal(version + 1, module.Store.Version);
-                Assert.Equal(new[] { "n1" }, GroupOf(module, manager.ModelSetGroupName).Attached);
+                Assert.Equal(version + 2, module.Store.Version);
+                Assert.Equal(mapped, GroupOf(module, manager.ModelSetGroupName).Attached);
 
                 // A camera change rebuilds nothing; a scene change rebuilds the scene group.
                 module.Currents.CurrentCamera = new CameraDataModel();
-                Assert.Equal(version + 1, module.Store.Version);
+                Assert.Equal(version + 2, module.Store.Version);
                 var scene = new SceneDataModel();
-                contents.Insert(scene, "p", null);
+                scene.Props.Add(module.NewModel("p"));
                 module.Currents.CurrentScene = scene;
-                Assert.Equal(new[] { "p" }, GroupOf(module, manager.SceneGroupName).Attached);
-                Assert.Equal(new[] { "n1" }, GroupOf(module, manager.ModelSetGroupName).Attached);
+                var prop = contents.GetInstancesOf(scene).Single();
+                Assert.Equal(new[] { prop }, GroupOf(module, manager.SceneGroupName).Attached);
+                Assert.Equal(mapped, GroupOf(module, manager.ModelSetGroupName).Attached);
                 contents.Insert(scene, "p2", null);
                 Batches(module).ExecuteInvocations();
-                Assert.Equal(new[] { "p", "p2" }, GroupOf(module, manager.SceneGroupName).Attached);
+                Assert.Equal(new[] { prop, "p2" }, GroupOf(module, manager.SceneGroupName).Attached);
             }
         }
 
@@ -243,7 +268,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
             }
         }
 
-        // Job 6: Shutdown deletes every node Initialize declared, runs once, and unhooks the content and currents events.
+        // Job 6: Shutdown deletes every node Initialize declared, runs once, and unhooks the content, currents and camera events.
         [Fact]
         public void ShutdownDeletesWhatWasDeclared()
         {
@@ -260,6 +285,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
                 manager.Shutdown();
                 contents.Insert(module.ModelSet, "late", null);
                 module.Currents.CurrentModelSet = new ModelSetDataModel();
+                module.Camera.CameraMatrix = Matrix34.Compose(new Float3(0, 0, 1), new Float3(1, 1, 1), Float3.Origin);
                 Batches(module).ExecuteInvocations();
                 Assert.Equal(version, module.Store.Version);
                 Assert.Equal(slow, SlowFrames(module));

@@ -79,6 +79,7 @@ namespace Daldarix.Common.Interfaces.System
         public UserSettings(string filePath)
         {
             this.filePath = filePath;
+            RendererSelection = RenderingMethodEnum.Iray;
             InteractivityAccelerationMode = InteractivityAccelerationModes.VisualFeedBackAcceleration;
             InteractiveFramerate = 20;
             DisplayBlendStartTime = 1f;

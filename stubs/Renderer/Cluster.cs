@@ -63,6 +63,20 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Render
 {
     public class ClusterManager : IClusterManager
     {
+        private readonly List<ClusterConnection> bridges = new List<ClusterConnection>();
+
+        // True while a bridge connection made here is connected.
+        public bool BridgeConnected
+        {
+            get
+            {
+                lock (bridges)
+                {
+                    return bridges.Any(bridge => bridge.Status == ClusterStatus.Active);
+                }
+            }
+        }
+
         public IVcaCluster CreateVcaConnection(string address, string userName, string password)
         {
             return new VcaClusterConnection(address);
@@ -70,7 +84,12 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Render
 
         public ICluster CreateBridgeConnection(string address, string sessionName)
         {
-            return new ClusterConnection(address);
+            var bridge = new ClusterConnection(address);
+            lock (bridges)
+            {
+                bridges.Add(bridge);
+            }
+            return bridge;
         }
     }
 

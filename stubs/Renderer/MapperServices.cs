@@ -176,7 +176,8 @@ namespace Daldarix.Raytrace.RendererInterface
     }
 
     // Maps the current model set's models and the current scene's props to renderer instances,
-    // listed in the scene contents under their container.
+    // listed in the scene contents under their container. A container is mapped when it first
+    // becomes current.
     public class RendererDocumentManager : IRendererDocumentManager
     {
         private readonly ISceneContents sceneContents;
@@ -197,19 +198,18 @@ namespace Daldarix.Raytrace.RendererInterface
         {
             Currents = currents;
             IsInitialized = true;
-            using (var transaction = rendererApiProvider.RendererApi.CreateTransaction(null))
-            {
-                Map(transaction, currents.CurrentModelSet, currents.CurrentModelSet?.Models);
-                Map(transaction, currents.CurrentScene, currents.CurrentScene?.Props);
-            }
-            foreach (var entry in mapped)
-            {
-                ((Daldarix.Raytrace.RendererApi.Mapper.SceneContents)sceneContents).Insert(entry.Item1, entry.Item2, null);
-            }
+            // Subscribed before the view manager's Initialize, so a new current container is
+            // mapped before the view manager rebuilds its group from the scene contents.
+            currents.CurrentsChanged += CurrentsChanged;
+            MapCurrents();
         }
 
         public void Shutdown(bool releaseDocuments)
         {
+            if (Currents != null)
+            {
+                Currents.CurrentsChanged -= CurrentsChanged;
+            }
             using (var transaction = rendererApiProvider.RendererApi.CreateTransaction(null))
             {
                 foreach (var entry in mapped)
@@ -226,8 +226,31 @@ namespace Daldarix.Raytrace.RendererInterface
             IsInitialized = false;
         }
 
+        private void CurrentsChanged(object sender, EventArgs e)
+        {
+            MapCurrents();
+        }
+
+        private void MapCurrents()
+        {
+            int first = mapped.Count;
+            using (var transaction = rendererApiProvider.RendererApi.CreateTransaction(null))
+            {
+                Map(transaction, Currents.CurrentModelSet, Currents.CurrentModelSet?.Models);
+                Map(transaction, Currents.CurrentScene, Currents.CurrentScene?.Props);
+            }
+            foreach (var entry in mapped.Skip(first).ToList())
+            {
+                ((Daldarix.Raytrace.RendererApi.Mapper.SceneContents)sceneContents).Insert(entry.Item1, entry.Item2, null);
+            }
+        }
+
         private void Map(ITransactionApi transaction, IBaseDataModel container, IEnumerable<IModelInstanceDataModel> models)
         {
+            if (mapped.Any(entry => entry.Item1 == container))
+            {
+                return;
+            }
             foreach (var model in models ?? Enumerable.Empty<IModelInstanceDataModel>())
             {
                 var name = model.Name + "_" + model.Guid.ToString("N");

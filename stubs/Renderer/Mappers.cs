@@ -1,5 +1,6 @@
 // Stand-in for the host renderer mapper's transactors and mappers (camera, environment, texture, cutting planes, material).
 using System;
+using System.ComponentModel;
 using System.Threading;
 using Daldarix.Common.DataModel.Currents;
 using Daldarix.Common.DataModel.DataModels;
@@ -46,8 +47,18 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Mappers
         }
     }
 
+    // While mapping, each change of the mapped camera's CameraMatrix is written to the camera
+    // instance's transform through a document transaction.
     public class CameraMapper : ICameraMapper
     {
+        private readonly IDocumentTransactor documentTransactor;
+        private ICameraDataModel camera;
+
+        public CameraMapper(IDocumentTransactor documentTransactor)
+        {
+            this.documentTransactor = documentTransactor;
+        }
+
         public string CameraName { get; private set; }
 
         public string CameraInstance { get; private set; }
@@ -58,18 +69,45 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Mappers
         {
             CameraName = cameraName;
             CameraInstance = cameraName + "_instance";
+            camera = currents.CurrentCamera;
             transaction.DeclareCamera(CameraName, new Camera());
             transaction.DeclareInstance(CameraInstance, new Instance { Attached = CameraName });
+            if (camera != null)
+            {
+                transaction.SetInstanceTransform(CameraInstance, new InstanceTransform { Transform = camera.CameraMatrix });
+            }
         }
 
         public void StartMapping()
         {
+            var notifying = camera as INotifyPropertyChanged;
+            if (!IsMapping && notifying != null)
+            {
+                notifying.PropertyChanged += CameraPropertyChanged;
+            }
             IsMapping = true;
         }
 
         public void CeaseMapping()
         {
+            var notifying = camera as INotifyPropertyChanged;
+            if (notifying != null)
+            {
+                notifying.PropertyChanged -= CameraPropertyChanged;
+            }
             IsMapping = false;
+        }
+
+        private void CameraPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName != "CameraMatrix")
+            {
+                return;
+            }
+            using (var transaction = documentTransactor.PushTransaction())
+            {
+                transaction.SetInstanceTransform(CameraInstance, new InstanceTransform { Transform = camera.CameraMatrix });
+            }
         }
 
         public void Destroy(ITransactionApi transaction)

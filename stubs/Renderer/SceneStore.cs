@@ -26,6 +26,28 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Nodes
             }
         }
 
+        // The bytes an upload of the store sends: node and attribute names as UTF-16 text, 8 bytes
+        // a value, and image pixels at their length.
+        public long Size
+        {
+            get
+            {
+                lock (this)
+                {
+                    long size = 0;
+                    foreach (var node in nodes)
+                    {
+                        size += 2 * node.Key.Length + ((node.Value as Image)?.Pixels?.Length ?? 0);
+                        foreach (var attribute in node.Value.Attributes)
+                        {
+                            size += 2 * attribute.Key.Length + 8;
+                        }
+                    }
+                    return size;
+                }
+            }
+        }
+
         public AttributeSet Get(string name)
         {
             lock (this)

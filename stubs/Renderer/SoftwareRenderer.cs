@@ -14,12 +14,13 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Render
     public class SoftwareRendererApi : IRendererApi
     {
         private readonly List<SoftwareRenderer> renderers = new List<SoftwareRenderer>();
+        private readonly ClusterManager clusterManager = new ClusterManager();
 
         public string Name => "software";
 
         public RendererApiDetails Details { get; } = new RendererApiDetails { SupportsClusterRendering = true };
 
-        public IClusterManager ClusterManager { get; } = new ClusterManager();
+        public IClusterManager ClusterManager => clusterManager;
 
         public SceneStore Store { get; } = new SceneStore();
 
@@ -35,7 +36,7 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Render
 
         public IRenderer CreateRenderer(string sceneName, string rendererName, bool offline, string scopeName = null)
         {
-            var renderer = new SoftwareRenderer(Store, sceneName, rendererName);
+            var renderer = new SoftwareRenderer(Store, clusterManager, sceneName, rendererName);
             lock (renderers)
             {
                 renderers.Add(renderer);
@@ -69,17 +70,24 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Render
 
     public class SoftwareRenderer : IRenderer
     {
+        // The raw upload state codes a bridge upload reports.
+        private const int UploadPreparing = 0;
+        private const int UploadComplete = 5;
+
         private readonly SceneStore store;
+        private readonly ClusterManager clusterManager;
         private readonly object passLock = new object();
         private readonly Dictionary<string, object> options = new Dictionary<string, object>();
         private int activePasses;
         private int lastStoreVersion = -1;
+        private int uploadedStoreVersion = -1;
         private volatile int cancelCount;
         private bool disposed;
 
-        public SoftwareRenderer(SceneStore store, string sceneName, string rendererName)
+        public SoftwareRenderer(SceneStore store, ClusterManager clusterManager, string sceneName, string rendererName)
         {
             this.store = store;
+            this.clusterManager = clusterManager;
             SceneName = sceneName;
             RendererName = rendererName;
         }
@@ -167,8 +175,9 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Render
             Disposed?.Invoke(this, EventArgs.Empty);
         }
 
-        // One pass: restarts the count on request or when the store changed, stops adding once the
-        // scene's sample limit is reached, and otherwise writes every canvas and layer of the target.
+        // One pass: uploads a changed store while a bridge is connected, restarts the count on request
+        // or when the store changed, stops adding once converged, and otherwise writes every canvas
+        // and layer of the target.
         private FrameReadyEventArgs Pass(IRenderTarget target, bool restart, int cancelsAtStart)
         {
             if (disposed || cancelCount != cancelsAtStart)
@@ -182,13 +191,17 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Render
                 return new FrameReadyEventArgs(RenderResult.Error) { Exception = LastError };
             }
             int storeVersion = store.Version;
+            if (storeVersion != uploadedStoreVersion && clusterManager.BridgeConnected)
+            {
+                uploadedStoreVersion = storeVersion;
+                Upload(store.Size);
+            }
             if (restart || storeVersion != lastStoreVersion)
             {
                 Iterations = 0;
                 lastStoreVersion = storeVersion;
             }
-            int maxSamples = MaxSamples(scene);
-            if (maxSamples > 0 && Iterations >= maxSamples)
+            if (Converged(scene))
             {
                 return new FrameReadyEventArgs(RenderResult.Complete) { ImageUnchanged = true };
             }
@@ -208,18 +221,38 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Render
             }
             Iterations++;
             LastError = null;
-            return new FrameReadyEventArgs(maxSamples > 0 && Iterations >= maxSamples ? RenderResult.Complete : RenderResult.Success);
+            return new FrameReadyEventArgs(Converged(scene) ? RenderResult.Complete : RenderResult.Success);
         }
 
-        private int MaxSamples(Scene scene)
+        // Converged once the scene's sample limit is reached, or once the error estimate, how far
+        // the passes' value iteration / (iteration + 1) still is from 1, is below the scene's
+        // error threshold. A limit or threshold of 0 is off.
+        private bool Converged(Scene scene)
+        {
+            int maxSamples = (int)SceneOption(scene, "progressive_rendering_max_samples");
+            double errorThreshold = SceneOption(scene, "iray_progressive_error_threshold");
+            return (maxSamples > 0 && Iterations >= maxSamples) || (errorThreshold > 0 && 1.0 / (Iterations + 1) < errorThreshold);
+        }
+
+        private double SceneOption(Scene scene, string name)
         {
             var sceneOptions = scene.Options == null ? null : store.Get(scene.Options);
-            object maxSamples;
-            if (sceneOptions != null && sceneOptions.Attributes.TryGetValue("progressive_rendering_max_samples", out maxSamples))
+            object value;
+            if (sceneOptions != null && sceneOptions.Attributes.TryGetValue(name, out value))
             {
-                return Convert.ToInt32(maxSamples);
+                return Convert.ToDouble(value);
             }
             return 0;
+        }
+
+        // Reports the upload of the scene to the bridge: preparing, the bytes to send, the bytes
+        // sent, then complete.
+        private void Upload(long bytes)
+        {
+            RenderEvent?.Invoke(this, new RenderProgressEventArgs(RenderProgressEventArgs.ProgressEnum.BridgeUploadState, UploadPreparing));
+            RenderEvent?.Invoke(this, new RenderProgressEventArgs(RenderProgressEventArgs.ProgressEnum.BridgeUploadTotalBytesToSend, bytes));
+            RenderEvent?.Invoke(this, new RenderProgressEventArgs(RenderProgressEventArgs.ProgressEnum.BridgeUploadTotalBytesSent, bytes));
+            RenderEvent?.Invoke(this, new RenderProgressEventArgs(RenderProgressEventArgs.ProgressEnum.BridgeUploadState, UploadComplete));
         }
 
         // The value converges towards 1 as iterations go up; channels get distinct fractions of it.
