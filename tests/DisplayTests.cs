@@ -310,6 +310,30 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
             }
         }
 
+        // Jobs 9, 11: the strategy the snapshots build in the bridge context draws its world pass, watermark
+        // last, and outlines a selected part in the application's selecting mode.
+        [Fact]
+        public void BridgeContextStrategyDrawsItsWorldAndSelectionPasses()
+        {
+            using (var module = new ModuleHost())
+            {
+                module.Camera.StereoMode = CameraStereoTypes.Mono;
+                ((SelectingMode)module.Get<ISelectingMode>()).CurrentMode = SelectingModes.Part;
+                var part = module.ModelSet.Models[0].Parts[0];
+                ((AnimationSelections)module.Get<IAnimationSelections>()).Add(part);
+                var strategy = module.Get<IProjectDrawingManager>().ConstructStrategyInBridgeContext<RenderDisplayDrawingStrategy>();
+                strategy.AssignRenderTargets(Targets(module, 2, 2));
+                strategy.Initialize(module.Get<IAnimationCurrents>(), module.Get<IAnimationSelections>(), module.Get<IAnimationAssetAccessor>());
+                var frame = new BaseFrameContext { DrawingStrategy = strategy };
+                frame.DrawIntoOffscreenTarget(new System.Windows.Int32Rect(0, 0, 640, 480), Common.Interfaces.Draw.Format.D2_UnsignedNormInt_Unorm);
+
+                module.Get<IDrawingManager>().DrawFrame(frame, new DummyProgressState());
+
+                Assert.Equal(DrawableSubListCategories.FullscreenNoise, frame.WorldPasses.Single().DrawList.Drawables.Last().Category);
+                Assert.Contains(frame.SelectionPass.DrawList.Drawables, d => d.ObjectGuid == part.Guid && d.State.PickTarget == PickTarget.ModelPartShaded);
+            }
+        }
+
         // Job 9: the blend draws the raster scene first and the rendered image over it at the render weight, keeping the raster clear colour.
         [Fact]
         public void BlendDrawsTheRenderedImageOverTheRasterAtItsWeight()
@@ -388,8 +412,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
 
         private static void Initialize(ModuleHost module, RenderDisplayDrawingStrategy strategy)
         {
-            var documentContext = module.Get<IProjectDocumentContextProvider>().DocumentContext;
-            documentContext.AddService<ISelectingMode>(new SelectingMode { CurrentMode = SelectingModes.Joint });
+            ((SelectingMode)module.Get<ISelectingMode>()).CurrentMode = SelectingModes.Joint;
             strategy.Initialize(module.Get<IAnimationCurrents>(), module.Get<IAnimationSelections>(), module.Get<IAnimationAssetAccessor>());
         }
 

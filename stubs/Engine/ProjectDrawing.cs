@@ -199,6 +199,8 @@ namespace Daldarix.UDrive.ProjectDrawing.DrawingStrategy
 
 namespace Daldarix.UDrive.ProjectDrawing
 {
+    using Daldarix.Common.Interfaces.Framework;
+    using Daldarix.ObjectPanarchy.Panarchy;
     using Daldarix.UDrive.Drawing.Manage;
     using Daldarix.UDrive.ProjectDrawing.Interfaces;
 
@@ -234,25 +236,31 @@ namespace Daldarix.UDrive.ProjectDrawing
         public IList<IViewportDrawingExtension> Extensions { get; private set; }
     }
 
-    // A new document context already offers an empty viewport drawing extension manager.
+    // A new document context already offers an empty viewport drawing extension manager and the
+    // application's selecting mode.
     public class ProjectDocumentContextProvider : IProjectDocumentContextProvider
     {
-        public ProjectDocumentContextProvider()
+        public ProjectDocumentContextProvider(ISelectingMode selectingMode)
         {
             DocumentContext = new DocumentContext();
             DocumentContext.AddService<IViewportDrawingExtensionManager>(new ViewportDrawingExtensionManager());
+            DocumentContext.AddService<ISelectingMode>(selectingMode);
         }
 
         public DocumentContext DocumentContext { get; private set; }
     }
 
-    // The drawing components of one document under its device adapter context (Parent).
+    // The drawing components of one document under its device adapter context (Parent), inside the
+    // application's container.
     public class DocumentDrawingContext
     {
-        public DocumentDrawingContext(object parent, IProjectDocumentContextProvider documentContextProvider)
+        private readonly IContext container;
+
+        public DocumentDrawingContext(object parent, IProjectDocumentContextProvider documentContextProvider, IContext container)
         {
             Parent = parent;
             DocumentContextProvider = documentContextProvider;
+            this.container = container;
             SceneUser = new SceneUser();
             LightUser = new LightUser();
             ModelVisualization = new ModelVisualization();
@@ -305,7 +313,8 @@ namespace Daldarix.UDrive.ProjectDrawing
         public PhysicsPathVisualizer PhysicsPathVisualizer { get; private set; }
 
         // A constructor argument of the given type: a component, a service of the parent device
-        // adapter context, or a service of the document context.
+        // adapter context, a service of the document context, or what the application's container
+        // holds.
         public object Resolve(Type type)
         {
             var adapter = Parent as IDeviceAdapterContext;
@@ -320,7 +329,7 @@ namespace Daldarix.UDrive.ProjectDrawing
                 adapter == null || adapter.DeviceContext == null ? null : adapter.DeviceContext.GlobalDrawingSettings
             };
             var found = candidates.FirstOrDefault(type.IsInstanceOfType);
-            return found ?? DocumentContextProvider.DocumentContext.GetService(type);
+            return found ?? DocumentContextProvider.DocumentContext.GetService(type) ?? container.Get(type);
         }
     }
 
@@ -329,13 +338,15 @@ namespace Daldarix.UDrive.ProjectDrawing
     {
         private readonly DeviceManager deviceManager;
         private readonly IProjectDocumentContextProvider documentContextProvider;
+        private readonly IContext container;
         private readonly Dictionary<IDrawControl, DocumentDrawingContext> contexts = new Dictionary<IDrawControl, DocumentDrawingContext>();
 
-        public ProjectDrawingManager(DeviceManager deviceManager, IProjectDocumentContextProvider documentContextProvider)
+        public ProjectDrawingManager(DeviceManager deviceManager, IProjectDocumentContextProvider documentContextProvider, IContext container)
         {
             this.deviceManager = deviceManager;
             this.documentContextProvider = documentContextProvider;
-            BridgeContext = new DocumentDrawingContext(deviceManager.DeviceAdapterContext, documentContextProvider);
+            this.container = container;
+            BridgeContext = new DocumentDrawingContext(deviceManager.DeviceAdapterContext, documentContextProvider, container);
         }
 
         public DocumentDrawingContext BridgeContext { get; private set; }
@@ -345,7 +356,7 @@ namespace Daldarix.UDrive.ProjectDrawing
             DocumentDrawingContext context;
             if (!contexts.TryGetValue(drawControl, out context))
             {
-                context = new DocumentDrawingContext(deviceManager.DeviceAdapterContext, documentContextProvider);
+                context = new DocumentDrawingContext(deviceManager.DeviceAdapterContext, documentContextProvider, container);
                 contexts[drawControl] = context;
             }
             return context;

@@ -70,6 +70,7 @@ namespace Daldarix.StandIn
             Context.RegisterType<IComposerProductSettings, ComposerProductSettings>();
             Context.RegisterType<IRenderingProductSettings, RenderingProductSettings>();
             Context.RegisterType<IIdleManager, IdleManager>();
+            Context.RegisterType<ISelectingMode, SelectingMode>();
             Context.RegisterType<ICurrentViewportContextProvider, CurrentViewportContextProvider>();
             Context.RegisterType<IImageManager, ImageManager>();
             Context.RegisterType<IProgressManager, ProgressManager>();

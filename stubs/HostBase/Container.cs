@@ -55,6 +55,8 @@ namespace Daldarix.ObjectPanarchy.Panarchy
         // Builds a concrete class nobody registered; default when nothing can answer.
         T Get<T>();
 
+        object Get(Type type);
+
         // Only registered or context-declared services; default when there is none.
         T GetService<T>();
     }
