@@ -245,7 +245,8 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
             }
         }
 
-        // Job 9: the watermark quad is the last drawable, in the lower-right corner, shrunk to fit the width, and absent without a host watermark.
+        // Job 9: the watermark quad is the last drawable, in the lower-right corner, shrunk to fit the width, and absent without a host watermark
+        // or once the host drops it.
         [Theory]
         [InlineData(0, 0, 0f, 0f)]
         [InlineData(64, 16, 0.1f, 16f / 480)]
@@ -271,6 +272,8 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
                 Assert.Equal(scaleY, last.Transform.b.y, 5);
                 Assert.Equal(1 - scaleX, last.Transform.d.x, 5);
                 Assert.Equal(scaleY - 1, last.Transform.d.y, 5);
+                ((WatermarkImage)module.Get<IWatermarkImage>()).Watermark = null;
+                Assert.Null(module.Get<IRenderDrawingToolkit>().WatermarkWrapper);
             }
         }
 

@@ -7,7 +7,7 @@ using Daldarix.Common.Image;
 namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 {
     /// <summary>
-    /// Builds the overlay meshes and the watermark texture once, on first use.
+    /// Builds the overlay meshes once, on first use; the watermark texture follows the host's current watermark.
     /// </summary>
     public class RenderDrawingToolkit : IRenderDrawingToolkit
     {
@@ -54,9 +54,9 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
         {
             get
             {
-                if (watermarkWrapper == null && watermarkImage.Watermark != null)
+                if (watermarkWrapper?.AssetImage != watermarkImage.Watermark)
                 {
-                    watermarkWrapper = new TextureWrapper(watermarkImage.Watermark);
+                    watermarkWrapper = watermarkImage.Watermark == null ? null : new TextureWrapper(watermarkImage.Watermark);
                 }
                 return watermarkWrapper;
             }
