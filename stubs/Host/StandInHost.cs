@@ -71,7 +71,8 @@ namespace Daldarix.StandIn
             Context.RegisterType<IRenderingProductSettings, RenderingProductSettings>();
             Context.RegisterType<IIdleManager, IdleManager>();
             Context.RegisterType<ISelectingMode, SelectingMode>();
-            Context.RegisterType<ICurrentViewportContextProvider, CurrentViewportContextProvider>();
+            // The host's one view context is the visible viewport's.
+            Context.RegisterInstance<ICurrentViewportContextProvider>(new CurrentViewportContextProvider { VisibleViewportViewContext = Context });
             Context.RegisterType<IImageManager, ImageManager>();
             Context.RegisterType<IProgressManager, ProgressManager>();
             Context.RegisterType<ICudaInfo, CudaInfo>();
