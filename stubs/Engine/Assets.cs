@@ -138,9 +138,25 @@ namespace Daldarix.Common.Asset.Direct3DWrapper
                     Usage = SlimDX.Direct3D11.ResourceUsage.Default,
                     BindFlags = SlimDX.Direct3D11.BindFlags.ShaderResource
                 });
+                CopyImage(wrapper.AssetImage.PrimaryImageBuffer, texture);
                 textures[wrapper] = texture;
             }
             return texture;
+        }
+
+        // The image's pixels as 8-bit B, G, R, A (the Single buffer format), row by row at the texture's pitch.
+        private static void CopyImage(Daldarix.Exchange.Imaging.Types.ImageBuffer buffer, SlimDX.Direct3D11.Texture2D texture)
+        {
+            var bgra = new Daldarix.Exchange.Imaging.Types.ImageBuffer(Daldarix.Exchange.Imaging.Types.ImageBufferFormat.Single, buffer.Width, buffer.Height);
+            var rowLength = buffer.Width * 4;
+            for (var y = 0; y < buffer.Height; y++)
+            {
+                for (var x = 0; x < buffer.Width; x++)
+                {
+                    Daldarix.Common.Image.PixelAccess.Set(bgra, x, y, Daldarix.Common.Image.PixelAccess.Get(buffer, x, y));
+                }
+                System.Runtime.InteropServices.Marshal.Copy(bgra.PixelData, y * rowLength, texture.DataPointer + y * texture.RowPitch, rowLength);
+            }
         }
     }
 
