@@ -195,6 +195,45 @@ namespace Daldarix.UDrive.ProjectDrawing.DrawingStrategy
             }
         }
     }
+
+    // The thumbnails' view: clears to the given currents' background and draws the node when it is a model or
+    // a part; other nodes (cameras, materials) add no drawables.
+    internal class ThumbnailDrawingStrategy : DrawingStrategy.AProjectDrawingStrategy.AProjectDrawingStrategy
+    {
+        public ThumbnailDrawingStrategy(IProjectDocumentContextProvider documentContextProvider, SceneUser sceneUser,
+            LightUser lightUser, ModelVisualization modelVisualization, ModelSceneIDMapping modelSceneIDMapping,
+            ModelGroundShadowIDMapping modelGroundShadowIDMapping, CutPlaneUser cutPlaneUser)
+            : base(documentContextProvider, sceneUser, lightUser, modelVisualization, modelSceneIDMapping, modelGroundShadowIDMapping, cutPlaneUser)
+        {
+        }
+
+        public IBaseDataModel Node { get; set; }
+
+        public IProjectCurrents Currents { get; set; }
+
+        public override int GetWorldPassCount()
+        {
+            return 1;
+        }
+
+        public override void BuildWorldPassData(IDrawingPass pass, int worldPassIndex)
+        {
+            pass.DrawingTarget.EnableClearColor = true;
+            pass.DrawingTarget.EnableClearDepth = true;
+            if (Currents.CurrentBackground != null)
+            {
+                pass.DrawingTarget.ClearColor = Currents.CurrentBackground.BackgroundColor.ToColor4();
+            }
+            if (Node is IModelInstanceDataModel)
+            {
+                modelVisualization.SetupModelComponents(this, pass, (IModelInstanceDataModel)Node);
+            }
+            else if (Node is IPartInstanceDataModel)
+            {
+                modelVisualization.SetupModelComponents(this, pass, (IPartInstanceDataModel)Node);
+            }
+        }
+    }
 }
 
 namespace Daldarix.UDrive.ProjectDrawing
@@ -396,25 +435,39 @@ namespace Daldarix.UDrive.ProjectDrawing.Interfaces
     }
 
     // The thumbnail draws are WPF images, kept as extensions so the project drawing manager loads where
-    // WPF is missing (Mono); nothing here draws them, so they come back null.
+    // WPF is missing (Mono). Each draws an offscreen frame of the requested size with the thumbnail strategy
+    // in the bridge context, read back as the drawing manager does (DrawFrameIntoBitmapImage).
     public static class ProjectDrawingManagerThumbnailExtensions
     {
         public static System.Windows.Media.Imaging.BitmapSource DrawCameraThumbnail(this IProjectDrawingManager manager, IBaseDataModel dataModel,
             IAnimationAssetAccessor assetAccessor, System.Windows.Size size, IAnimationCurrents currents, IProgressState progressState)
         {
-            return null;
+            return DrawThumbnail(manager, dataModel, size, currents, progressState);
         }
 
         public static System.Windows.Media.Imaging.BitmapSource DrawNodeThumbnailWithoutMaterials(this IProjectDrawingManager manager, IBaseDataModel dataModel,
             IAssetAccessor assetAccessor, System.Windows.Size size, IProjectCurrents currents, IProgressState progressState)
         {
-            return null;
+            return DrawThumbnail(manager, dataModel, size, currents, progressState);
         }
 
         public static System.Windows.Media.Imaging.BitmapSource DrawNodeThumbnail(this IProjectDrawingManager manager, IBaseDataModel dataModel,
             IAnimationAssetAccessor assetAccessor, System.Windows.Size size, IAnimationCurrents currents, IProgressState progressState)
         {
-            return null;
+            return DrawThumbnail(manager, dataModel, size, currents, progressState);
+        }
+
+        private static System.Windows.Media.Imaging.BitmapSource DrawThumbnail(IProjectDrawingManager manager, IBaseDataModel dataModel,
+            System.Windows.Size size, IProjectCurrents currents, IProgressState progressState)
+        {
+            var strategy = manager.ConstructStrategyInBridgeContext<DrawingStrategy.ThumbnailDrawingStrategy>();
+            strategy.Node = dataModel;
+            strategy.Currents = currents;
+            var frame = new BaseFrameContext { DrawingStrategy = strategy };
+            frame.DrawIntoOffscreenTarget(new System.Windows.Int32Rect(0, 0, (int)size.Width, (int)size.Height),
+                Daldarix.Common.Interfaces.Draw.Format.D2_UnsignedNormInt_Unorm);
+            var drawingManager = (IDrawingManager)((ProjectDrawingManager)manager).BridgeContext.Resolve(typeof(IDrawingManager));
+            return drawingManager.DrawFrameIntoBitmapImage(frame, false, progressState);
         }
     }
 }

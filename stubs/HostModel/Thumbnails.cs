@@ -1,7 +1,10 @@
 // Stand-in for the host thumbnail and view model contracts: thumbnail builders and queues, the project thumbnail builder, the viewport and data model view models.
 using System.Windows.Media.Imaging;
+using Daldarix.Common.DataModel.Currents;
 using Daldarix.Common.DataModel.DataModels;
+using Daldarix.Common.DataModel.Interfaces;
 using Daldarix.Common.Interfaces.Progress;
+using Daldarix.UDrive.ProjectDrawing.Interfaces;
 
 namespace Daldarix.Common.Interfaces.Thumbnail
 {
@@ -19,12 +22,23 @@ namespace Daldarix.Common.Interfaces.Thumbnail
         BitmapSource BuildProjectFileThumbnail(global::System.Windows.Size size, IProgressState progressState);
     }
 
-    // WPF bitmaps cannot be made here; there is no project thumbnail.
+    // The project file's thumbnail: the current camera's view, drawn as the engine draws camera thumbnails.
     public class ProjectThumbnailBuilder : IProjectThumbnailBuilder
     {
+        private readonly IProjectDrawingManager projectDrawingManager;
+        private readonly IAnimationCurrents currents;
+        private readonly IAnimationAssetAccessor assetAccessor;
+
+        public ProjectThumbnailBuilder(IProjectDrawingManager projectDrawingManager, IAnimationCurrents currents, IAnimationAssetAccessor assetAccessor)
+        {
+            this.projectDrawingManager = projectDrawingManager;
+            this.currents = currents;
+            this.assetAccessor = assetAccessor;
+        }
+
         public BitmapSource BuildProjectFileThumbnail(global::System.Windows.Size size, IProgressState progressState)
         {
-            return null;
+            return projectDrawingManager.DrawCameraThumbnail(currents.CurrentCamera, assetAccessor, size, currents, progressState);
         }
     }
 }
