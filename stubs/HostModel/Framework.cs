@@ -1,6 +1,7 @@
 // Stand-in for the host framework interfaces: render layers, interactivity and selecting modes, the device context contract and the idle manager.
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Windows.Threading;
 
 namespace Daldarix.Common.Interfaces.Framework
@@ -71,10 +72,15 @@ namespace Daldarix.Common.Interfaces.Framework
         void UnregisterIdleObserver(IIdleObserver observer, DispatcherPriority priority);
     }
 
-    // Keeps the registered observers; the host calls NotifyIdle when the application is idle.
+    // Keeps the registered observers and, as the application's idle loop does, calls their OnIdle (NotifyIdle)
+    // each time the WPF dispatcher of the thread that registered them has nothing more urgent than the
+    // registered priority to run, for as long as any stays registered. A thread without a dispatcher gets no
+    // idle calls.
     public class IdleManager : IIdleManager
     {
         private readonly List<IIdleObserver> observers = new List<IIdleObserver>();
+        private Dispatcher dispatcher;
+        private bool idlePosted;
 
         public IList<IIdleObserver> Observers
         {
@@ -83,20 +89,52 @@ namespace Daldarix.Common.Interfaces.Framework
 
         public void RegisterIdleObserver(IIdleObserver observer, DispatcherPriority priority)
         {
-            observers.Add(observer);
+            lock (observers)
+            {
+                observers.Add(observer);
+                dispatcher = dispatcher ?? Dispatcher.FromThread(Thread.CurrentThread);
+                PostIdle(priority);
+            }
         }
 
         public void UnregisterIdleObserver(IIdleObserver observer, DispatcherPriority priority)
         {
-            observers.Remove(observer);
+            lock (observers)
+            {
+                observers.Remove(observer);
+            }
         }
 
         public void NotifyIdle()
         {
-            foreach (var observer in observers.ToArray())
+            IIdleObserver[] current;
+            lock (observers)
+            {
+                current = observers.ToArray();
+            }
+            foreach (var observer in current)
             {
                 observer.OnIdle();
             }
+        }
+
+        // One idle call is pending at a time; each call posts the next while observers remain.
+        private void PostIdle(DispatcherPriority priority)
+        {
+            if (dispatcher == null || idlePosted || observers.Count == 0)
+            {
+                return;
+            }
+            idlePosted = true;
+            dispatcher.BeginInvoke(priority, new Action(() =>
+            {
+                NotifyIdle();
+                lock (observers)
+                {
+                    idlePosted = false;
+                    PostIdle(priority);
+                }
+            }));
         }
     }
 }
