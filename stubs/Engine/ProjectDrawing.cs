@@ -1,4 +1,4 @@
-// Stand-in for the engine's project drawing: the abstract project drawing strategy, the raster viewport strategy, document drawing contexts and the project drawing manager.
+// Stand-in for the engine's project drawing: the abstract project drawing strategy, the raster viewport and thumbnail strategies, document drawing contexts and the project drawing manager.
 using System;
 using System.Collections.Generic;
 using System.Linq;
