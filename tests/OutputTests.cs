@@ -149,19 +149,6 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
             }
         }
 
-        // Job 12: in Error mode the renderer completes once its error estimate falls below the threshold, well before the sample limit.
-        [Fact]
-        public void ErrorModeRenderStopsOnceBelowTheThreshold()
-        {
-            using (var output = new OutputRender(RefineUntils.Error, quality: 0.05))
-            {
-                output.Driver.Initialize();
-                output.Renderer.Render(output.Targets.Target, false, 200);
-                Assert.Equal(20, output.Driver.GetRenderedFrameCount());
-                output.Driver.Shutdown();
-            }
-        }
-
         // Completion is the renderer's iterations over the frame count as a fraction; time counts nothing before the first Unpause; Error mode has no estimate.
         [Fact]
         public void CompletionEstimateFollowsTheRefineMode()

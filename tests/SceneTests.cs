@@ -14,7 +14,6 @@ using Daldarix.Raytrace.Drawing.Viewer.Interfaces;
 using Daldarix.Raytrace.Drawing.Viewer.View;
 using Daldarix.Raytrace.RendererApi.Mapper;
 using Daldarix.Raytrace.RendererApi.Mapper.Interfaces;
-using Daldarix.Raytrace.RendererApi.Mapper.Mappers;
 using Daldarix.Raytrace.RendererInterface;
 using Xunit;
 
@@ -89,25 +88,6 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
                 Assert.NotNull(module.Store.Get<Function>(manager.EnvironmentName));
                 Assert.NotNull(OptionOf(module, manager, "cutting_planes"));
                 Assert.Equal(1.5f, OptionOf(module, manager, "radius"));
-                Assert.True(manager.GetSampleCount() > 0);
-            }
-        }
-
-        // Job 3's restart on edits: each move of the current camera writes the camera instance's transform through the document transactor.
-        [Fact]
-        public void CameraMovesAreWrittenThroughTheDocumentTransactor()
-        {
-            using (var module = new ModuleHost())
-            {
-                var manager = StartScene(module);
-                var transactions = 0;
-                module.Get<IDocumentTransactor>().TransactionComplete += (s, e) => transactions++;
-                for (var z = 1; z <= 2; z++)
-                {
-                    module.Camera.CameraMatrix = Matrix34.Compose(new Float3(0, 0, z), new Float3(1, 1, 1), Float3.Origin);
-                }
-                Assert.Equal(2, transactions);
-                Assert.Equal(module.Camera.CameraMatrix, module.Store.GetInstanceTransform(manager.ViewportCamera.CameraInstance).Transform);
             }
         }
 

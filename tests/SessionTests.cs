@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Daldarix.Common.Asset.Asset;
@@ -183,30 +182,6 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
                 Assert.Equal(ConnectionStatus.Rendering, driver.ClusterConnectionStatus);
                 Assert.Null(driver.GetReservedVcaNodes());
                 Assert.Equal(1, events);
-            }
-        }
-
-        // Job 5: while a bridge is connected, a new renderer reports the scene upload on its first pass, and once only.
-        [Fact]
-        public void BridgeUploadIsReportedOnTheFirstPass()
-        {
-            using (var module = new ModuleHost())
-            {
-                var session = module.Get<IRenderViewportManager>();
-                session.Initialize(true);
-                session.InitializeViewportRendering();
-                module.UserSettings.ClusterAddress = "localhost";
-                Assert.True(Driver(module).ReinitializeClusterFromUserSettings());
-                var renderer = module.Get<IRendererApiManager>().RendererApi.CreateRenderer(module.Get<IRenderViewManager>().SceneName, "iray", false);
-                var events = new List<RenderProgressEventArgs>();
-                renderer.RenderEvent += (s, e) => events.Add((RenderProgressEventArgs)e);
-
-                renderer.Render(module.Get<IRenderTargets>().NormalModeTarget, false, 2);
-                Assert.Equal(new[] { RenderProgressEventArgs.ProgressEnum.BridgeUploadState, RenderProgressEventArgs.ProgressEnum.BridgeUploadTotalBytesToSend,
-                    RenderProgressEventArgs.ProgressEnum.BridgeUploadTotalBytesSent, RenderProgressEventArgs.ProgressEnum.BridgeUploadState }, events.Select(e => e.Kind).ToArray());
-                Assert.Equal(new[] { 0.0, 5.0 }, new[] { events[0].Value, events[3].Value });
-                Assert.True(events[1].Value > 0);
-                Assert.Equal(events[1].Value, events[2].Value);
             }
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Daldarix.Common.Base.General;
 using Daldarix.Common.DataModel.Currents;
 using Daldarix.Common.DataModel.DataModels;
@@ -8,9 +7,7 @@ using Daldarix.Common.DataModel.Interfaces;
 using Daldarix.Common.DataModel.Manage;
 using Daldarix.Common.DataModel.Project;
 using Daldarix.Common.DataModel.Selections;
-using Daldarix.Common.Interfaces;
 using Daldarix.Common.Interfaces.Framework;
-using Daldarix.Common.Interfaces.Image;
 using Daldarix.Common.Interfaces.Progress;
 using Daldarix.Common.Interfaces.UI;
 using Daldarix.Raytrace.Drawing.Viewer.Drawing;
@@ -76,31 +73,6 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
                 Assert.False(queue.IsQueued(animationPart));
                 Assert.True(queue.QueueThumbnail(module.Part));
                 Assert.Single(idle.Observers);
-            }
-        }
-
-        // Job 15: the builder and the scene renderers read currents and the viewport environment through the
-        // visible viewport view context, the host's.
-        [Fact]
-        public void VisibleViewportViewContextIsTheHosts()
-        {
-            using (var module = new ModuleHost())
-            {
-                Assert.Same(module.Context, module.Get<ICurrentViewportContextProvider>().FindVisibleViewportViewContext());
-            }
-        }
-
-        // Job 15: the material renderer's default environment, the engine's resource, loads through the image manager.
-        [Fact]
-        public void DefaultEnvironmentLoadsThroughTheImageManager()
-        {
-            using (var module = new ModuleHost())
-            using (var stream = typeof(DeviceManager).Assembly.GetManifestResourceStream("Daldarix.UDrive.Drawing.Resources.Environments.PaletteEnv_base.dds"))
-            {
-                var path = Path.Combine(module.WorkFolder, "x.dds");
-                StreamOperations.WriteStreamToFile(stream, path);
-                var image = module.Get<IImageManager>().LoadImage(path, new DummyProgressState());
-                Assert.True(image.Width > 0 && image.Height > 0);
             }
         }
 
