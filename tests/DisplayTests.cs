@@ -55,6 +55,11 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
                 Assert.Equal(-1f, sampler.MipLodBias);
                 Assert.True(asset.IsUsableTexture());
                 Assert.Equal(0, asset.CurrentFrameCount);
+
+                // Activating again binds the sampler state built the first time.
+                var bound = device.ImmediateContext.PixelShader.GetSamplers(5, 1)[0];
+                asset.ActivateTexture(device, 3, 5);
+                Assert.Same(bound, device.ImmediateContext.PixelShader.GetSamplers(5, 1)[0]);
             }
         }
 
@@ -211,7 +216,8 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
             }
         }
 
-        // Job 9: stereo shows layer 0 in the lower and layer 1 in the upper half of the toon (Hilt) canvas; black-diff stitches layer 1 with layer 0 as luminance.
+        // Job 9: stereo shows layer 0 in the lower and layer 1 in the upper half of the toon (Hilt) canvas; black-diff stitches layer 1 with layer 0 as luminance,
+        // or shows layer 0 alone while the target has one layer.
         [Fact]
         public void StereoLayoutsUseTheRightCanvasAndLayers()
         {
@@ -242,6 +248,17 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
                 Assert.Equal(PostProcessFilterEnum.fillcopystitchluminance, material.PostProcessFilter);
                 Assert.Same(targets.GetTextureAsset(0, 1), material.PostProcessMap);
                 Assert.Same(targets.GetTextureAsset(0, 0), material.PostProcessLuminance);
+            }
+            using (var module = new ModuleHost())
+            {
+                module.Camera.StereoMode = CameraStereoTypes.None;
+                var targets = Targets(module, 2, 2);
+                Copy(targets);
+                module.Camera.StereoMode = CameraStereoTypes.StereoBlackDiff;
+                var material = (PostProcessMaterial)RenderDrawables(module, targets).Single().Material;
+
+                Assert.Equal(PostProcessFilterEnum.Copy, material.PostProcessFilter);
+                Assert.Same(targets.GetTextureAsset(0, 0), material.PostProcessMap);
             }
         }
 

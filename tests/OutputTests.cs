@@ -380,6 +380,84 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
             }
         }
 
+        // Composed tile by tile, over a region composed before, each pixel gets the half-transparent watermark once, as in one whole compose.
+        [Fact]
+        public void TiledComposeBlendsTheWatermarkOnce()
+        {
+            using (var module = new ModuleHost())
+            {
+                var mark = new ImageBuffer(ImageBufferFormat.Single, 4, 4);
+                for (var i = 0; i < mark.PixelData.Length; i++)
+                {
+                    mark.PixelData[i] = 128;
+                }
+                ((WatermarkImage)module.Get<IWatermarkImage>()).Watermark = new Image { PrimaryImageBuffer = mark };
+                var target = NewTarget(module, 8, 4, false);
+                var whole = new RenderOutputComposer(module.Get<IWatermarkImage>());
+                whole.Compose(target, new Int2(0, 0), new Int2(8, 4));
+                var tiled = new RenderOutputComposer(module.Get<IWatermarkImage>());
+                tiled.Compose(target, new Int2(4, 0), new Int2(8, 4));
+                tiled.Compose(target, new Int2(0, 0), new Int2(8, 2));
+                tiled.Compose(target, new Int2(0, 2), new Int2(8, 4));
+
+                Assert.NotEqual(new byte[4], Bgra(whole.PixelDataList[0].Layers[0], 7, 3));
+                Assert.All(Enumerable.Range(0, 4), i => Assert.Equal(whole.PixelDataList[i].Layers[0].PrimaryImageBuffer.PixelData,
+                    tiled.PixelDataList[i].Layers[0].PrimaryImageBuffer.PixelData));
+            }
+        }
+
+        // A 16-bit RGBA canvas already holds half floats: they are copied as they are, rows mirrored.
+        [Fact]
+        public void ComposeCopiesAHalfFloatCanvas()
+        {
+            using (var target = new HalfFloatTarget(3, 2))
+            {
+                var halves = Enumerable.Range(0, 24).SelectMany(i => BitConverterHalf.GetBytes(i / 4f)).ToArray();
+                Marshal.Copy(halves, 0, target.GetData(0, 0), halves.Length);
+                var composer = new RenderOutputComposer(new WatermarkImage { Watermark = null });
+                composer.Compose(target, new Int2(0, 0), new Int2(3, 2));
+
+                var image = composer.PixelDataList[0].Layers[0];
+                Assert.Equal(ImageBufferFormat.Float, image.PrimaryImageBuffer.Format);
+                Assert.Equal(new[] { 1f, 1.25f, 1.5f, 1.75f }, Half(image, 1, 1));
+                Assert.Equal(new[] { 5f, 5.25f, 5.5f, 5.75f }, Half(image, 2, 0));
+            }
+        }
+
+        // One Beauty canvas of half-float RGBA pixels, as a renderer with 16-bit output hands it.
+        private sealed class HalfFloatTarget : IRenderTarget
+        {
+            private readonly IntPtr data;
+
+            public HalfFloatTarget(int width, int height)
+            {
+                Width = width;
+                Height = height;
+                data = Marshal.AllocHGlobal(width * height * 8);
+            }
+
+            public int Width { get; }
+            public int Height { get; }
+            public int Descaling { get; set; } = 1;
+            public int DescaledWidth => Width;
+            public int DescaledHeight => Height;
+            public bool Stereo { get; set; }
+            public bool IsHdr => true;
+            public bool ToonEnabled { get; set; }
+            public RenderLayers ToonBaseCanvas { get; set; }
+            public Color4 ToonEdgeColor { get; set; }
+            public float ToonDetailLevel { get; set; }
+            public int CanvasCount => 1;
+            public RenderLayers ActiveCanvas { get; set; }
+            public int ActiveCanvasIndex => 0;
+            public void SetSize(int width, int height) => throw new NotSupportedException();
+            public RenderLayers Canvas(int canvasIndex) => RenderLayers.Beauty;
+            public int GetLayerCount(int canvasIndex) => 1;
+            public PixelFormats GetPixelFormat(int canvasIndex) => PixelFormats.Rgba16;
+            public IntPtr GetData(int canvasIndex, int layerIndex) => data;
+            public void Dispose() => Marshal.FreeHGlobal(data);
+        }
+
         // ModifyPixels edits exactly the pixels composed from the same tile, and rejects an upper corner outside the image.
         [Fact]
         public void ModifyPixelsEditsTheComposedTileAndChecksBounds()

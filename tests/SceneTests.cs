@@ -209,6 +209,25 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Tests
             }
         }
 
+        // Job 6: an instance removed and inserted again within one batch stays, and a rebuild of the other group keeps the queued changes.
+        [Fact]
+        public void QueuedChangesSurviveAReinsertAndTheOtherGroupsRebuild()
+        {
+            using (var module = new ModuleHost())
+            {
+                var manager = StartScene(module);
+                var contents = Contents(module);
+                var prop = contents.GetInstancesOf(module.Scene).Single();
+                contents.Delete(module.Scene, prop, null);
+                contents.Insert(module.Scene, prop, null);
+                contents.Insert(module.Scene, "queued", null);
+                module.Currents.CurrentModelSet = new ModelSetDataModel();
+
+                Batches(module).ExecuteInvocations();
+                Assert.Equal(new[] { prop, "queued" }, GroupOf(module, manager.SceneGroupName).Attached);
+            }
+        }
+
         // Job 6: project and user-setting changes become option updates only after Initialize, and follow a newly loaded project.
         [Fact]
         public void ProjectAndUserSettingChangesUpdateOptions()

@@ -216,7 +216,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 						var luminanceTexture = renderTextures.GetTextureAsset(mainCanvasIndex, 0);
 
 						if (renderTextures.LayerCount(mainCanvasIndex) > 1 &&
-							luminanceTexture != null && luminanceTexture.BufferIsInitialized())
+							differenceTexture != null && differenceTexture.BufferIsInitialized())
 						{
 							var mat2 = mat.Clone() as PostProcessMaterial;
 							// A planar reprojection preview keeps reprojecting, using the variant
@@ -234,7 +234,8 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 						}
 						else
 						{
-							mat.PostProcessMap = differenceTexture;
+							// Without a ready second layer, layer 0 is shown alone, as in stereo.
+							mat.PostProcessMap = luminanceTexture;
 							pass.DrawList.AddDrawable(mat, toolkit.ScreenQuad, Matrix34.Identity, null,
 								new TextureUsageSet(), false, Guid.Empty, Guid.Empty, passState,
 								DrawableSubListCategories.RenderDisplay);

@@ -402,7 +402,8 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 			finally
 			{
 				// Marks the whole D3DImage dirty only after a draw has produced a backbuffer.
-				// Otherwise WPF is not asked to show an image that was never drawn.
+				// Otherwise WPF is not asked to show an image that was never drawn, and the image,
+				// never locked here, is not unlocked either.
 				if (d3DImageBackbufferInitialized)
 				{
 					drawControl.D3DImage.Lock();
@@ -414,8 +415,8 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 						// below.
 						DelayInvokeAnotherAddDirtyRectHack();
 					}
+					drawControl.D3DImage.Unlock();
 				}
-				drawControl.D3DImage.Unlock();
 			}
 
 			// While blending, the controller queues another frame for itself so the blend keeps

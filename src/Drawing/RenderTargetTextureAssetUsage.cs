@@ -34,6 +34,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 
         private Texture2D texture;
         private ShaderResourceView textureView;
+        private SamplerState sampler;
         private TextureOperations texOps = new TextureOperations();
         private TextureSettings texSet = new TextureSettings();
         private Int2 lastResolution = new Int2(1, 1);
@@ -192,6 +193,10 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
                     texture = new Texture2D(deviceContext.Device, descr);
                     lastResolution = new Int2(targetProvider.RenderTargetBuffer.Width, targetProvider.RenderTargetBuffer.Height);
 
+                    // After a lost device the handlers are still attached, so they are detached
+                    // first to be attached once.
+                    deviceContext.DeviceLostEvent -= deviceContext_DeviceLostEvent;
+                    deviceContext.DeviceDisposingEvent -= deviceContext_DeviceLostEvent;
                     deviceContext.DeviceLostEvent += deviceContext_DeviceLostEvent;
                     deviceContext.DeviceDisposingEvent += deviceContext_DeviceLostEvent;
 
@@ -223,6 +228,12 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
                 textureView.Dispose();
             }
             textureView = null;
+
+            if (sampler != null)
+            {
+                sampler.Dispose();
+            }
+            sampler = null;
         }
 
         /// <summary>
@@ -264,32 +275,39 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
                     // WriteDiscard hands back a fresh buffer, so every texel of the filled area
                     // must be written on every upload.
                     DataBox dataBox = deviceContext.ImmediateContext.MapSubresource(texture, 0, 0, SlimDX.Direct3D11.MapMode.WriteDiscard, SlimDX.Direct3D11.MapFlags.None);
-                    if (pixelFormat == PixelFormats.Rgb_8)
+                    try
                     {
-                        WriteRgb_8(data, width, height, componentsPerPixel, bytesPerComponent, dataBox);
+                        if (pixelFormat == PixelFormats.Rgb_8)
+                        {
+                            WriteRgb_8(data, width, height, componentsPerPixel, bytesPerComponent, dataBox);
+                        }
+                        else if (pixelFormat == PixelFormats.Scalar_32F)
+                        {
+                            WriteScalar_32F(data, width, height, dataBox);
+                        }
+                        else if (pixelFormat == PixelFormats.Depth_32F)
+                        {
+                            WriteDepth_32F(data, width, height, dataBox);
+                        }
+                        else if (pixelFormat == PixelFormats.Vector3_32F)
+                        {
+                            WriteVector3_32F(data, width, height, dataBox);
+                        }
+                        else
+                        {
+                            throw new NotImplementedException();
+                        }
                     }
-                    else if (pixelFormat == PixelFormats.Scalar_32F)
+                    finally
                     {
-                        WriteScalar_32F(data, width, height, dataBox);
+                        // Unmapped also when the format has no converter.
+                        deviceContext.ImmediateContext.UnmapSubresource(texture, 0);
                     }
-                    else if (pixelFormat == PixelFormats.Depth_32F)
-                    {
-                        WriteDepth_32F(data, width, height, dataBox);
-                    }
-                    else if (pixelFormat == PixelFormats.Vector3_32F)
-                    {
-                        WriteVector3_32F(data, width, height, dataBox);
-                    }
-                    else
-                    {
-                        throw new NotImplementedException();
-                    }
+                    // The frame count is recorded after the copy, so a failure part-way, or a
+                    // layer with no data, leaves the frame marked as not yet uploaded.
+                    lastFrameCount = targetProvider.FrameCount;
                 }
             }
-            deviceContext.ImmediateContext.UnmapSubresource(texture, 0);
-            // The frame count is recorded after the copy, so a failure part-way leaves the frame
-            // marked as not yet uploaded.
-            lastFrameCount = targetProvider.FrameCount;
         }
 
         /// <summary>
@@ -438,8 +456,13 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
             // BuildTexture must have succeeded before activation; the view is then created lazily
             // on first use.
             if (texture == null) { throw new ApplicationException("Attempted to activate an uninitialized RenderTarget."); }
-            // A new sampler state is built on each activation.
-            SamplerState sampler = SamplerState.FromDescription(deviceContext.Device, samplerDesc);
+            // The sampler state is built once and kept while the description stays the same; it
+            // is released with the texture.
+            if (sampler == null || !sampler.Description.Equals(samplerDesc))
+            {
+                sampler?.Dispose();
+                sampler = SamplerState.FromDescription(deviceContext.Device, samplerDesc);
+            }
             if (textureView == null)
             {
                 textureView = new ShaderResourceView(deviceContext.Device, texture);
@@ -463,6 +486,12 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
                 textureView.Dispose();
             }
             textureView = null;
+
+            if (sampler != null)
+            {
+                sampler.Dispose();
+            }
+            sampler = null;
         }
     }
 }

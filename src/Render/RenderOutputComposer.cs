@@ -77,10 +77,11 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Render
                         var copyImagePart = GetCopyImagePartDelegate(target.GetPixelFormat(canvasIdx), fmt);
                         copyImagePart(blpixel, trpixel, target.GetData(canvasIdx, layerIdx), target.Width, target.Height, image);
 
-                        // The watermark is blended again after every tile, into every layer.
+                        // The watermark is blended after every tile into every layer, over the
+                        // tile's region only, in the same mirrored rows as the copy.
                         if (WatermarkImage.Watermark != null)
                         {
-                            AddWatermark(image);
+                            AddWatermark(image, new System.Drawing.Rectangle(blpixel.x, target.Height - trpixel.y, trpixel.x - blpixel.x, trpixel.y - blpixel.y));
                         }
                     }
                 }
@@ -143,6 +144,10 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Render
             else if (src == PixelFormats.Rgba32 && tgt == ImageBufferFormat.Float)
             {
                 return CopyRgba_32FToARGB16F;
+            }
+            else if (src == PixelFormats.Rgba16 && tgt == ImageBufferFormat.Float)
+            {
+                return CopyRgba_16FToARGB16F;
             }
             else
             {
@@ -296,6 +301,17 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Render
             }
         }
 
+        public static void CopyRgba_16FToARGB16F(Int2 blpixel, Int2 trpixel, IntPtr src, int width, int height, Image tgt)
+        {
+            // The source is already four half floats per pixel in RGBA order, so each row is
+            // copied as it is into its mirrored buffer row.
+            for (int r = blpixel.y; r < trpixel.y; r++)
+            {
+                var invertedRow = height - r - 1;
+                Marshal.Copy(IntPtr.Add(src, 8 * (r * width + blpixel.x)), tgt.PrimaryImageBuffer.PixelData, 8 * (invertedRow * width + blpixel.x), 8 * (trpixel.x - blpixel.x));
+            }
+        }
+
         public unsafe static void CopyScalar_32FToARGB16F(Int2 blpixel, Int2 trpixel, IntPtr src, int width, int height, Image tgt)
         {
             for (int r = blpixel.y; r < trpixel.y; r++)
@@ -383,7 +399,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Render
             }
         }
 
-        private void AddWatermark(Image target)
+        private void AddWatermark(Image target, System.Drawing.Rectangle tile)
         {
             var watermarkToBlend = WatermarkImage.Watermark;
             if (watermarkToBlend != null)
@@ -409,7 +425,20 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Render
                 region.X = target.Width - region.Width;
                 region.Y = target.Height - region.Height;
 
-                ImageTransformerBlender.BlendImage(target, watermarkToBlend, region, false);
+                // Only the part of the watermark over this tile is blended. The rest of the region
+                // kept its watermark from the tile that copied it, and blending it again would
+                // build it up.
+                var part = System.Drawing.Rectangle.Intersect(region, tile);
+                var source = watermarkToBlend.PrimaryImageBuffer;
+                var bytesPerPixel = source.PixelData.Length / (source.Width * source.Height);
+                var piece = new ImageBuffer(source.Format, part.Width, part.Height);
+                for (int row = 0; row < part.Height; row++)
+                {
+                    Buffer.BlockCopy(source.PixelData, ((part.Y - region.Y + row) * source.Width + part.X - region.X) * bytesPerPixel,
+                        piece.PixelData, row * part.Width * bytesPerPixel, part.Width * bytesPerPixel);
+                }
+
+                ImageTransformerBlender.BlendImage(target, new Image { PrimaryImageBuffer = piece }, part, false);
             }
         }
 

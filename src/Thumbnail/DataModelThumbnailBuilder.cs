@@ -95,15 +95,17 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
       /// </summary>
       private BitmapSource ApplyMaterialOverlay(BitmapSource thumbnail)
       {
-         var bitmap = bitmapSourceConverter.Translate(thumbnail, new DummyProgressState(), DefaultDPI);
-         var overlay = MultiLayerOverlay;
-         Graphics g = Graphics.FromImage(bitmap);
-         g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
-         // Right aligns the badge; a 128 wide thumbnail with the 64 wide badge starts it at x =
-         // 64.
-         var overlayInitialPosition = bitmap.Width - overlay.Width;
-         g.DrawImage(overlay, new Point(overlayInitialPosition, 0));
-         return bitmapSourceConverter.Translate(bitmap, new DummyProgressState(), DefaultDPI);
+         using (var bitmap = bitmapSourceConverter.Translate(thumbnail, new DummyProgressState(), DefaultDPI))
+         using (Graphics g = Graphics.FromImage(bitmap))
+         {
+            var overlay = MultiLayerOverlay;
+            g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
+            // Right aligns the badge; a 128 wide thumbnail with the 64 wide badge starts it at x =
+            // 64.
+            var overlayInitialPosition = bitmap.Width - overlay.Width;
+            g.DrawImage(overlay, new Point(overlayInitialPosition, 0));
+            return bitmapSourceConverter.Translate(bitmap, new DummyProgressState(), DefaultDPI);
+         }
       }
 
       /// <summary>
@@ -135,8 +137,11 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
             encoder.Frames.Add(BitmapFrame.Create((BitmapSource)bitmapImage));
             encoder.Save(memoryStream);
             // Copying into a second Bitmap lets it live on after the stream it was read from is
-            // closed.
-            return new Bitmap(new Bitmap(memoryStream));
+            // closed; the first one is released at once.
+            using (var decoded = new Bitmap(memoryStream))
+            {
+               return new Bitmap(decoded);
+            }
          }
       }
 
@@ -158,26 +163,29 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
 
          //Convert it to a System.Drawing.Bitmap so we can overlay it onto the background, make the native
          //black background transparent
-         var overlay = BitmapImageToBitmap(bitMapImage);
-         // Makes the overlay's background color transparent so only the sprite covers the texture.
-         overlay.MakeTransparent();
+         using (var overlay = BitmapImageToBitmap(bitMapImage))
+         {
+            // Makes the overlay's background color transparent so only the sprite covers the texture.
+            overlay.MakeTransparent();
 
-         //Translate the background bitmapsource to a bitmap 
-         var bitmap = bitmapSourceConverter.Translate(thumbnail, 
-             new DummyProgressState(), DefaultDPI);
+            //Translate the background bitmapsource to a bitmap 
+            using (var bitmap = bitmapSourceConverter.Translate(thumbnail, 
+                new DummyProgressState(), DefaultDPI))
+            //Setup graphics for the translated background
+            using (Graphics g = Graphics.FromImage(bitmap))
+            {
+               g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
 
-         //Setup graphics for the translated background
-         Graphics g = Graphics.FromImage(bitmap);
-         g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
+               //Determine the overlay ulc position relative to the background 
+               var overlayInitialPosition = bitmap.Width - overlay.Width;
 
-         //Determine the overlay ulc position relative to the background 
-         var overlayInitialPosition = bitmap.Width - overlay.Width;
+               //Overlay it
+               g.DrawImage(overlay, new Point(overlayInitialPosition, 0));
 
-         //Overlay it
-         g.DrawImage(overlay, new Point(overlayInitialPosition, 0));
-
-         //Return a bitmap source for the composite image of the overlay and background
-         return bitmapSourceConverter.Translate(bitmap, new DummyProgressState(), DefaultDPI);
+               //Return a bitmap source for the composite image of the overlay and background
+               return bitmapSourceConverter.Translate(bitmap, new DummyProgressState(), DefaultDPI);
+            }
+         }
       }
 
       public BitmapSource BuildThumbnail(IBaseDataModel inDataModel, IProgressState progressState)
@@ -340,7 +348,9 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
          double previousOffset;
          int textureFrameCount;
          const float defaultFPS = 25f;
-         video = animationDataProvider.GetMappedDataModelAnimationToDocument(inmemoryVideo);
+         // Without an animation-to-document mapping the in-memory video is its own document node,
+         // as in BuildThumbnail, and its frame list is filled and updated once.
+         video = animationDataProvider.GetMappedDataModelAnimationToDocument(inmemoryVideo) ?? inmemoryVideo;
          //Temp fix for duplicate video nodes in png animation
 
          if (!video.IsImageSequence
@@ -355,16 +365,18 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
                      }
             };
             //Use min of total length or 10, since thumbnail playback is currently capped at 10 secs
-            var durationToUse = (int)System.Math.Min(MAX_PLAYBACK_TIME, video.Duration);
+            var durationToUse = System.Math.Min(MAX_PLAYBACK_TIME, video.Duration);
             // Fills one placeholder entry per frame slot, all sharing the same
-            // InventoryTextureNode instance. A 4.7 s video gives Min(10, 4.7) truncated to 4
-            // seconds, so 100 slots; the slots are replaced one by one as frames get decoded.
+            // InventoryTextureNode instance. A 4.7 s video gives 25 * 4.7 rounded up, so 118
+            // slots, and a video shorter than a second still gets at least one; the slots are
+            // replaced one by one as frames get decoded.
             video.FramesTextureInfoDictionary.AddRange(Enumerable.Repeat(textureInfo,
-                (int)(defaultFPS * durationToUse)));
+                (int)System.Math.Ceiling(defaultFPS * durationToUse)));
 
             //Duplicating into inmemory for video to shitcan the use of converter to document nodes
-            inmemoryVideo.FramesTextureInfoDictionary.AddRange(Enumerable.Repeat(textureInfo,
-                (int)(defaultFPS * durationToUse)));
+            if (video != inmemoryVideo)
+               inmemoryVideo.FramesTextureInfoDictionary.AddRange(Enumerable.Repeat(textureInfo,
+                  (int)System.Math.Ceiling(defaultFPS * durationToUse)));
          }
          var thisUpdateTime = DateTime.Now;
          previousOffset = thisUpdateTime.Subtract(_previousUpdateTime).TotalSeconds;
@@ -435,9 +447,11 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
                // in-memory and document nodes stay aligned; later calls reaching this slot then
                // get a built texture instead of decoding again.
                inmemoryVideo.FramesTextureInfoDictionary.RemoveAt(textureFrameCount);
-               video.FramesTextureInfoDictionary.RemoveAt(textureFrameCount);
+               if (video != inmemoryVideo)
+                  video.FramesTextureInfoDictionary.RemoveAt(textureFrameCount);
                inmemoryVideo.FramesTextureInfoDictionary.Insert(textureFrameCount, textureInfo);
-               video.FramesTextureInfoDictionary.Insert(textureFrameCount, textureInfo);
+               if (video != inmemoryVideo)
+                  video.FramesTextureInfoDictionary.Insert(textureFrameCount, textureInfo);
             }
             catch(Exception)
             {

@@ -34,7 +34,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
         private const int THUMBNAIL_RESOLUTION = 128;
         private readonly Common.DataModel.Interfaces.IAssetAccessor assetAccessor;
         /// <summary>
-        /// Set before ConstructScene runs and cleared by ShutdownScene, so the scene is built once
+        /// Set once ConstructScene has run and cleared by ShutdownScene, so the scene is built once
         /// per renderer lifetime.
         /// </summary>
         private bool lightSceneCreated = false;
@@ -88,12 +88,12 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
 
             if (lightSceneCreated == false)
             {
-                // The flag is raised before construction, so if ConstructScene throws, later calls
-                // skip building the scene.
-                lightSceneCreated = true;
                 // The scene will never change, so we just construct it once
                 // and then update the subset we need to
                 ConstructScene();
+                // The flag is raised only after construction, so if ConstructScene throws, a later
+                // call builds the scene again.
+                lightSceneCreated = true;
             }
 
             using (ITransactionApi trans = rendererApi.CreateTransaction(SceneName))
@@ -119,6 +119,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
                 scene.Options = OptionsName;
                 scene.RootGroup = RootGroupName;
                 trans.ModifyScene(SceneName, scene);
+                trans.Commit();
             }
 
             return DoRenderThumbnail();
@@ -236,7 +237,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
                 InstanceTransform lightTransformObject =
                     new InstanceTransform();
                 Matrix34 lightTransform =
-                    Matrix34.LookAt(new Float3(0f, -0.75f, 0.1f), new Float3(0, -1.0f, 0.1f), Float3.YAxis);
+                    Matrix34.LookAt(new Float3(0f, -0.75f, 0.1f), new Float3(0, -1.0f, 0.1f), Float3.ZAxis);
                 lightTransformObject.Transform = lightTransform;
                 trans.SetInstanceTransform(lightInstanceName, lightTransformObject);
 
@@ -337,7 +338,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
             InstanceTransform lightTransformObject =
                 new InstanceTransform();
             Matrix34 lightTransform =
-                Matrix34.LookAt(new Float3(0f, -0.75f, 0.1f), new Float3(0, -1.0f, 0.1f), Float3.YAxis);
+                Matrix34.LookAt(new Float3(0f, -0.75f, 0.1f), new Float3(0, -1.0f, 0.1f), Float3.ZAxis);
             lightTransformObject.Transform = lightTransform;
             trans.SetInstanceTransform(lightInstanceName, lightTransformObject);
         }

@@ -173,8 +173,10 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
             log.DebugFormat("Generating thumbnail...");
             DoNextThumbnail();
 
+            // The ticking timer is the sender; the field may have been cleared meanwhile by
+            // switching background rendering off on another thread.
             if (queue.Count == 0)
-                timer.Stop();
+                ((Timer)sender).Stop();
         }
 
         /// <summary>

@@ -206,7 +206,6 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
             this.frameQueueing = frameQueueing;
             this.renderTargets = renderTargets;
             this.documentTransactor = documentTransactor;
-            ((INotifyPropertyChanged)userSettings).PropertyChanged += HandleUserSettingsPropertyChanged;
         }
 
         /// <summary>
@@ -506,6 +505,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
             delayedBatchOperator.InvocationAdded += delayedBatchOperator_InvocationAdded;
             ((ITransactor)documentTransactor).TransactionComplete += documentTransactor_TransactionComplete;
             viewportTransactor.TransactionComplete += viewportTransactor_TransactionComplete;
+            ((INotifyPropertyChanged)userSettings).PropertyChanged += HandleUserSettingsPropertyChanged;
             CurrentState = RenderingState.Idle;
             // The pause counter starts at 1 when paused, so a single Unpause starts rendering.
             // Otherwise it starts at 0 and Start runs immediately.
@@ -537,6 +537,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
             delayedBatchOperator.InvocationAdded -= delayedBatchOperator_InvocationAdded;
             ((ITransactor)documentTransactor).TransactionComplete -= documentTransactor_TransactionComplete;
             viewportTransactor.TransactionComplete -= viewportTransactor_TransactionComplete;
+            ((INotifyPropertyChanged)userSettings).PropertyChanged -= HandleUserSettingsPropertyChanged;
         }
 
         public void Pause()
@@ -810,11 +811,11 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
                 log.Error("Renderer busy.");
                 return;
             }
-            // After a renderer error, rendering stays stopped until something clears the
-            // exception. DataChanged's stats restart is expected to do that, but this is not shown
-            // here.
+            // After a renderer error, rendering stays stopped until DataChanged's stats restart
+            // clears the exception. The driver goes back to Idle, so that restart can queue again.
             if (_stats.Exception != null)
             {
+                CurrentState = RenderingState.Idle;
                 return;
             }
             if (IsPausedAndFrameAvailable || !renderTargets.IsInitialized)
@@ -930,12 +931,18 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
                 log.Warn("Not Initialized - ignoring frame ready");
                 return;
             }
-            // Interrupted renders are requeued at once. This runs on the renderer's thread, and
-            // QueueRender posts the actual work to the dispatcher.
+            // Interrupted renders are requeued at once. This runs on the renderer's thread, so the
+            // render state is reset and the render queued on the dispatcher, which owns that state.
             if (e.Result == RenderResult.Interrupted)
             {
-                CurrentState = RenderingState.Idle;
-                QueueRender();
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (IsInitialized)
+                    {
+                        CurrentState = RenderingState.Idle;
+                        QueueRender();
+                    }
+                }));
                 return;
             }
             if (!e.IsSuccessful && _cluster != null && e.Exception != null)

@@ -55,6 +55,9 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View {
         public void InitializeTargets()
         {
             var rendererApi = _rendererApiManager.RendererApi;
+            // Shutdown detaches the resolution handler, so a new session attaches it again, once.
+            resolutionSettings.PropertyChanged -= this.ResolutionSettingsPropertyChanged;
+            resolutionSettings.PropertyChanged += this.ResolutionSettingsPropertyChanged;
             // The target must exist before the Update calls, since each of them does nothing to
             // the target while it is null.
             this.NormalModeTarget = rendererApi.CreateRenderTarget(RenderTargetOptions.Default, null);
@@ -68,6 +71,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View {
 
         public void Shutdown()
         {
+            resolutionSettings.PropertyChanged -= this.ResolutionSettingsPropertyChanged;
             if (this.NormalModeTarget != null)
             {
                 // Locks on the target object itself, the same lock the Update methods take, so a
@@ -185,10 +189,13 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View {
 
         private void UpdateSizes()
         {
-            if (this.NormalModeTarget != null) {
-                lock (this.NormalModeTarget) {
+            // The target is read once for the lock: Shutdown may dispose and null it meanwhile,
+            // and then nothing is resized.
+            var target = this.NormalModeTarget;
+            if (target != null) {
+                lock (target) {
                     var normalModeSize = this.GetNormalModeSize();
-                    this.NormalModeTarget.SetSize(normalModeSize.X, normalModeSize.Y);
+                    this.NormalModeTarget?.SetSize(normalModeSize.X, normalModeSize.Y);
                 }
             }
             // Set to true and notifications raised even when no target exists yet.

@@ -322,7 +322,12 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
             if (e.Container == currentModelSetBuilt || e.Container == currentSceneBuilt)
             {
                 slowFrameManager.NextFrameWillBeParticularlySlow();
-                toInsert.Add(new InstanceEntry { Instance = e.Instance, Decal = e.Decal, Container = e.Container });
+                // Inserts are applied before removals, so a re-insert cancels a removal of the same
+                // entry still queued in this batch instead, and the group keeps what it holds.
+                if (toRemove.RemoveAll(r => r.Instance == e.Instance && r.Decal == e.Decal && r.Container == e.Container) == 0)
+                {
+                    toInsert.Add(new InstanceEntry { Instance = e.Instance, Decal = e.Decal, Container = e.Container });
+                }
                 delayedBatchOperator.Invoke("Group Management " + SceneName, HandleGroupContents);
             }
         }
@@ -408,11 +413,12 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
             {
                 group.AssignAttribute("decals", this._sceneContents.GetDecalsOf(container).ToArray());
             }
-            // Rebuilding a group reads the full current instance and decal lists, so any queued
-            // inserts or removals are already reflected in it. Clearing both queues here keeps a
-            // later batch from inserting or deleting the same instances a second time.
-            this.toInsert.Clear();
-            this.toRemove.Clear();
+            // Rebuilding a group reads the full current instance and decal lists, so the inserts or
+            // removals queued for this container are already reflected in it. Dropping them keeps a
+            // later batch from inserting or deleting the same instances a second time; those of
+            // the other group stay queued.
+            this.toInsert.RemoveAll(entry => entry.Container == container);
+            this.toRemove.RemoveAll(entry => entry.Container == container);
             group.AssignAttribute("visible", true);
             group.AssignAttribute("transparency_cast", true);
             group.AssignAttribute("transparency_recv", true);

@@ -143,9 +143,14 @@ namespace Daldarix.Raytrace.RendererApi.Mapper.Nodes
             transforms[instanceName] = transform;
         }
 
+        // A group attaches each element once: inserting one it already holds changes nothing.
         internal void GroupInstanceInsert(string groupName, string instanceName)
         {
             var group = (Group)nodes[groupName].Clone();
+            if (group.Attached.Contains(instanceName))
+            {
+                return;
+            }
             group.Attached.Add(instanceName);
             nodes[groupName] = group;
         }
