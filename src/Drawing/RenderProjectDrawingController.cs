@@ -402,8 +402,8 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 			finally
 			{
 				// Marks the whole D3DImage dirty only after a draw has produced a backbuffer.
-				// Otherwise WPF is not asked to show an image that was never drawn, and the image,
-				// never locked here, is not unlocked either.
+				// Otherwise WPF is not asked to show an image that was never drawn. Unlock pairs
+				// with the Lock below, so an image that was never locked is not unlocked.
 				if (d3DImageBackbufferInitialized)
 				{
 					drawControl.D3DImage.Lock();
