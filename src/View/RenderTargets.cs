@@ -276,7 +276,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View {
         /// <summary>
         /// int.MaxValue on both axes, so by default no tile is excluded.
         /// </summary>
-        private Int2 tileBoundMax = new Int2(2147483647, 2147483647);
+        private Int2 tileBoundMax = new Int2(int.MaxValue, int.MaxValue);
 
         public Int2 TileBoundMax {
             get { return this.tileBoundMax; }
