@@ -60,7 +60,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
 
         private RenderingState _currentState;
 
-        private const int BlendModeDelayTimerMilliseconds = 200;
+        private const int WaitModeDelayTimerMilliseconds = 200;
 
         private int suppressCount;
 
@@ -742,7 +742,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
                 // ms. Later changes restart the countdown.
                 if (waitModeCancelTimer == null)
                 {
-                    waitModeCancelTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(BlendModeDelayTimerMilliseconds), DispatcherPriority.Background, ReBeginRendering, Dispatcher);
+                    waitModeCancelTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(WaitModeDelayTimerMilliseconds), DispatcherPriority.Background, ReBeginRendering, Dispatcher);
                     return;
                 }
                 waitModeCancelTimer.Stop();
