@@ -58,9 +58,9 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Render
                 // RB swap
                 for (var i = 0; i < totalSize; i += 4)
                 {
-                    var allChannels = renderPixels[i];
+                    var firstChannel = renderPixels[i];
                     renderPixels[i] = renderPixels[i + 2];
-                    renderPixels[i + 2] = allChannels;
+                    renderPixels[i + 2] = firstChannel;
                 }
 
                 return renderPixels;
@@ -89,32 +89,32 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Render
             // the middle row of an odd height is swapped with itself
             for (var row = 0; row < (target.Height + 1)/2; row++)
             {
-                var str1 = row*target.Width*4;
-                var end2 = (target.Height - 1 - row)*target.Width*4;
+                var topRowStart = row*target.Width*4;
+                var bottomRowStart = (target.Height - 1 - row)*target.Width*4;
 
                 // Each pair of rows is exchanged while swapping bytes 0 and 2 and forcing alpha to
                 // 255; e.g. height 5 pairs rows 0-4, 1-3 and 2 with itself.
                 for (var i = 0; i < target.Width*4; i += 4)
                 {
                     // swap B <=> R channels
-                    var b1 = data[str1 + i];
-                    var g1 = data[str1 + i + 1];
-                    var r1 = data[str1 + i + 2];
+                    var b1 = data[topRowStart + i];
+                    var g1 = data[topRowStart + i + 1];
+                    var r1 = data[topRowStart + i + 2];
                     //  R G B A << convert to
                     //  B G R A (ie, B = R), (R = B)                
-                    var b2 = data[end2 + i];
-                    var g2 = data[end2 + i + 1];
-                    var r2 = data[end2 + i + 2];
+                    var b2 = data[bottomRowStart + i];
+                    var g2 = data[bottomRowStart + i + 1];
+                    var r2 = data[bottomRowStart + i + 2];
 
-                    data[str1+i] = r2;
-                    data[str1+i+1] = g2;
-                    data[str1+i+2] = b2;
-                    data[str1+i+3] = 255; // alpha
+                    data[topRowStart+i] = r2;
+                    data[topRowStart+i+1] = g2;
+                    data[topRowStart+i+2] = b2;
+                    data[topRowStart+i+3] = 255; // alpha
 
-                    data[end2+i] = r1;
-                    data[end2+i+1] = g1;
-                    data[end2+i+2] = b1;
-                    data[end2+i+3] = 255; // alpha
+                    data[bottomRowStart+i] = r1;
+                    data[bottomRowStart+i+1] = g1;
+                    data[bottomRowStart+i+2] = b1;
+                    data[bottomRowStart+i+3] = 255; // alpha
                 }
             }
             return data;

@@ -223,14 +223,14 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail {
             var mesh = ProceduralMeshCreator.GenerateProcedural(ProceduralMeshType.Sphere, meshData);
 
             // transform sphere according to perspective camera transform, so that the texture coordinate are applied accordingly
-            var test = cameraTransform;
+            var textureViewTransform = cameraTransform;
             // Only this copy has its b axis negated before inversion; the camera instance below
             // keeps the unmodified transform.
-            test.b = test.b * -1f;
+            textureViewTransform.b = textureViewTransform.b * -1f;
 
             // Texture coordinates come from projecting the sphere through the camera view, so the
             // texture appears laid flat toward the viewer instead of wrapped around the sphere.
-            var xformProjection = new TextureCoordinateMappingPerspective(test.Invert().ToMatrix44() * projection);
+            var xformProjection = new TextureCoordinateMappingPerspective(textureViewTransform.Invert().ToMatrix44() * projection);
 
             MeshOperator.BuildTextureCoordinates(mesh, xformProjection);
 
