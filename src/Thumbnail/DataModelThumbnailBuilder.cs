@@ -134,7 +134,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
          using (MemoryStream memoryStream = new MemoryStream())
          {
             PngBitmapEncoder encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create((BitmapSource)bitmapImage));
+            encoder.Frames.Add(BitmapFrame.Create(bitmapImage));
             encoder.Save(memoryStream);
             // Copying into a second Bitmap lets it live on after the stream it was read from is
             // closed; the first one is released at once.
@@ -542,16 +542,16 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
          using (var progressTask = progressState.CreateTask(1.0f))
          {
              // Convert our resized image into a BitmapSource:
-             var thumbnail = imageTranslatorBitmapSource.Translate(new Image { PrimaryImageBuffer = resizedImage }, progressState, (int)DefaultDPI);
+             var thumbnail = imageTranslatorBitmapSource.Translate(new Image { PrimaryImageBuffer = resizedImage }, progressState, DefaultDPI);
              // The stream stays open because the BitmapImage reads from it at load time.
              var memoryStream = new MemoryStream(65536);
 
-             var encoder1 = new System.Windows.Media.Imaging.PngBitmapEncoder
+             var encoder = new PngBitmapEncoder
              {
                  Frames = { BitmapFrame.Create(thumbnail) }
              };
 
-             encoder1.Save(memoryStream);
+             encoder.Save(memoryStream);
 
              BitmapImage bitmapImage = new BitmapImage();
              bitmapImage.BeginInit();
