@@ -212,32 +212,29 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 				// The state is picked from the time since the renderer last restarted. Example:
 				// with a blend start of 1 s and an end of 3 s, at 2 s elapsed blendCoeff = 1 - (2
 				// - 1) / (3 - 1) = 0.5. Blending also needs more than one rendered frame.
-				if (DateTime.Now - _statistics.TimeOfLastRestart is var ts)
+				var elapsed = (DateTime.Now - _statistics.TimeOfLastRestart).TotalSeconds;
+
+				// A render layer that does not accumulate goes straight to the rendered image
+				// once a single frame exists. Accumulating layers wait for the blend end time
+				// and at least two frames.
+				if (elapsed > userSettings.DisplayBlendEndTime && _statistics.FrameSinceLastRestart > 1
+					|| (!RenderDriver.IsAccumulatingRenderLayer(userSettings.RenderLayer) && _statistics.FrameSinceLastRestart > 0))
 				{
-					var elapsed = ts.TotalSeconds;
+					currentState = RenderDisplayState.Rendering;
+					blendCoeff = 0f;
+				}
 
-					// A render layer that does not accumulate goes straight to the rendered image
-					// once a single frame exists. Accumulating layers wait for the blend end time
-					// and at least two frames.
-					if (elapsed > userSettings.DisplayBlendEndTime && _statistics.FrameSinceLastRestart > 1
-						|| (!RenderDriver.IsAccumulatingRenderLayer(userSettings.RenderLayer) && _statistics.FrameSinceLastRestart > 0))
-					{
-						currentState = RenderDisplayState.Rendering;
-						blendCoeff = 0f;
-					}
-
-					else if (elapsed > userSettings.DisplayBlendStartTime && _statistics.FrameSinceLastRestart > 1)
-					{
-						currentState = RenderDisplayState.Blending;
-						// blendCoeff is the raster weight, from near 1 just after the start time
-						// down to 0 at the end time. The blending strategy receives 1 - blendCoeff
-						// as the rendered image's weight.
-						blendCoeff = 1.0f - (float)(elapsed - userSettings.DisplayBlendStartTime) / (userSettings.DisplayBlendEndTime - userSettings.DisplayBlendStartTime);
-					}
-					else
-					{
-						currentState = RenderDisplayState.Rastering;
-					}
+				else if (elapsed > userSettings.DisplayBlendStartTime && _statistics.FrameSinceLastRestart > 1)
+				{
+					currentState = RenderDisplayState.Blending;
+					// blendCoeff is the raster weight, from near 1 just after the start time
+					// down to 0 at the end time. The blending strategy receives 1 - blendCoeff
+					// as the rendered image's weight.
+					blendCoeff = 1.0f - (float)(elapsed - userSettings.DisplayBlendStartTime) / (userSettings.DisplayBlendEndTime - userSettings.DisplayBlendStartTime);
+				}
+				else
+				{
+					currentState = RenderDisplayState.Rastering;
 				}
 			}
 
@@ -706,7 +703,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 				Interval = TimeSpan.Zero
 			};
 
-			timer.Tick += (b, d) =>
+			timer.Tick += (sender, args) =>
 			{
 				if (drawControl != null && drawControl.D3DImage != null)
 				{
