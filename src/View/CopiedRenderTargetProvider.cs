@@ -1,4 +1,5 @@
 using Daldarix.Common.Base;
+using Daldarix.Common.Base.Diagnostics;
 using Daldarix.Common.Interfaces.Raytrace;
 using Daldarix.Raytrace.Drawing.Viewer.Interfaces;
 using Daldarix.Raytrace.RendererApi.Mapper.Interfaces;
@@ -50,9 +51,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
                 return;
             }
 
-            using (
-                Common.Base.Diagnostics.DebugExtensions.Scope(
-                    Log))
+            using (Log.Scope())
             {
                 this.renderTargetBuffer.StoreFromRenderTarget(renderTarget);
                 // Counted only after StoreFromRenderTarget returns; if the store throws, the count

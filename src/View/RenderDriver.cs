@@ -505,7 +505,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
             delayedBatchOperator.InvocationAdded += delayedBatchOperator_InvocationAdded;
             ((ITransactor)documentTransactor).TransactionComplete += documentTransactor_TransactionComplete;
             viewportTransactor.TransactionComplete += viewportTransactor_TransactionComplete;
-            ((INotifyPropertyChanged)userSettings).PropertyChanged += HandleUserSettingsPropertyChanged;
+            userSettings.PropertyChanged += HandleUserSettingsPropertyChanged;
             CurrentState = RenderingState.Idle;
             // The pause counter starts at 1 when paused, so a single Unpause starts rendering.
             // Otherwise it starts at 0 and Start runs immediately.
@@ -537,7 +537,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
             delayedBatchOperator.InvocationAdded -= delayedBatchOperator_InvocationAdded;
             ((ITransactor)documentTransactor).TransactionComplete -= documentTransactor_TransactionComplete;
             viewportTransactor.TransactionComplete -= viewportTransactor_TransactionComplete;
-            ((INotifyPropertyChanged)userSettings).PropertyChanged -= HandleUserSettingsPropertyChanged;
+            userSettings.PropertyChanged -= HandleUserSettingsPropertyChanged;
         }
 
         public void Pause()
@@ -918,7 +918,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
                 Renderer.FrameReady -= RendererOnFrameReady;
                 Renderer.RenderEvent -= RendererOnEvent;
                 Renderer.Cancel(true);
-                ((IDisposable)Renderer).Dispose();
+                Renderer.Dispose();
                 Renderer = null;
                 CurrentState = RenderingState.Idle;
             }
@@ -1126,7 +1126,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.View
             boostUploadProgressMasterTask = null;
             if (boostUploadProgressState != null)
             {
-                ((IDisposable)boostUploadProgressState).Dispose();
+                boostUploadProgressState.Dispose();
             }
             boostUploadProgressState = null;
         }
