@@ -218,18 +218,18 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 						if (renderTextures.LayerCount(mainCanvasIndex) > 1 &&
 							differenceTexture != null && differenceTexture.BufferIsInitialized())
 						{
-							var mat2 = mat.Clone() as PostProcessMaterial;
+							var matStitch = mat.Clone() as PostProcessMaterial;
 							// A planar reprojection preview keeps reprojecting, using the variant
 							// that also stitches in luminance.
-							if (mat2.PostProcessFilter == PostProcessFilterEnum.PlanarReprojection)
-								mat2.PostProcessFilter = PostProcessFilterEnum.PlanarReprojectionStitchingLuminance;
+							if (matStitch.PostProcessFilter == PostProcessFilterEnum.PlanarReprojection)
+								matStitch.PostProcessFilter = PostProcessFilterEnum.PlanarReprojectionStitchingLuminance;
 							else
-								mat2.PostProcessFilter = PostProcessFilterEnum.fillcopystitchluminance;
-							mat2.PostProcessMap = differenceTexture;
-							mat2.PostProcessLuminance = luminanceTexture;
+								matStitch.PostProcessFilter = PostProcessFilterEnum.fillcopystitchluminance;
+							matStitch.PostProcessMap = differenceTexture;
+							matStitch.PostProcessLuminance = luminanceTexture;
 							Matrix34 XformTop = Matrix34.Identity;
 
-							pass.DrawList.AddDrawable(mat2, toolkit.ScreenQuad, XformTop, null, new TextureUsageSet(),
+							pass.DrawList.AddDrawable(matStitch, toolkit.ScreenQuad, XformTop, null, new TextureUsageSet(),
 								false, Guid.Empty, Guid.Empty, passState, DrawableSubListCategories.RenderDisplay);
 						}
 						else
@@ -296,10 +296,10 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 		/// Returns null when there is no texture wrapper; a non-image asset handle leaves
 		/// ImageHandle null.
 		/// </summary>
-		private ITextureUsage BuildTextureUsageForTexture(IDrawingPass pass, ITextureWrapper atw, IAssetHandle assetHandle,
+		private ITextureUsage BuildTextureUsageForTexture(IDrawingPass pass, ITextureWrapper textureWrapper, IAssetHandle assetHandle,
 			TextureOperations texops, TextureSettings texSet)
 		{
-			if (atw == null)
+			if (textureWrapper == null)
 			{
 				return null;
 			}
@@ -312,7 +312,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
 				TextureOperations = texops,
 			};
 
-			textureWrapperUsage.Initialize(atw, constructionInfo);
+			textureWrapperUsage.Initialize(textureWrapper, constructionInfo);
 
 			return textureWrapperUsage;
 		}
