@@ -217,23 +217,7 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Drawing
         /// </summary>
         void deviceContext_DeviceLostEvent(object sender, EventArgs e)
         {
-            if (texture != null)
-            {
-                texture.Dispose();
-            }
-            texture = null;
-
-            if (textureView != null)
-            {
-                textureView.Dispose();
-            }
-            textureView = null;
-
-            if (sampler != null)
-            {
-                sampler.Dispose();
-            }
-            sampler = null;
+            Dispose();
         }
 
         /// <summary>
