@@ -366,17 +366,16 @@ namespace Daldarix.Raytrace.Drawing.Viewer.Thumbnail
             };
             //Use min of total length or 10, since thumbnail playback is currently capped at 10 secs
             var durationToUse = System.Math.Min(MAX_PLAYBACK_TIME, video.Duration);
+            var frameSlotCount = (int)System.Math.Ceiling(defaultFPS * durationToUse);
             // Fills one placeholder entry per frame slot, all sharing the same
             // InventoryTextureNode instance. A 4.7 s video gives 25 * 4.7 rounded up, so 118
             // slots, and a video shorter than a second still gets at least one; the slots are
             // replaced one by one as frames get decoded.
-            video.FramesTextureInfoDictionary.AddRange(Enumerable.Repeat(textureInfo,
-                (int)System.Math.Ceiling(defaultFPS * durationToUse)));
+            video.FramesTextureInfoDictionary.AddRange(Enumerable.Repeat(textureInfo, frameSlotCount));
 
             //Duplicating into inmemory for video to shitcan the use of converter to document nodes
             if (video != inmemoryVideo)
-               inmemoryVideo.FramesTextureInfoDictionary.AddRange(Enumerable.Repeat(textureInfo,
-                  (int)System.Math.Ceiling(defaultFPS * durationToUse)));
+               inmemoryVideo.FramesTextureInfoDictionary.AddRange(Enumerable.Repeat(textureInfo, frameSlotCount));
          }
          var thisUpdateTime = DateTime.Now;
          previousOffset = thisUpdateTime.Subtract(_previousUpdateTime).TotalSeconds;
